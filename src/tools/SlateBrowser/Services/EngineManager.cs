@@ -1,0 +1,3 @@
+namespace SlateBrowser.Services;
+
+public sealed record BrowserRelease(string Version, string Url, string Sha256, long Size);
