@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Controls.Primitives;
@@ -36,6 +37,39 @@ public sealed class ImageToolWindow : Window
     private byte[]? original, edited;
     private string? source; private int page = 1, generation; private bool closed, processing;
     private readonly List<Button> imageActions = [];
+
+    public ImageToolWindow(BrowserWindow owner)
+    {
+        this.owner = owner;
+        Title = "Image Studio"; Width = 1280; Height = 820; MinWidth = 820; MinHeight = 520; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        query = new TextBox { PlaceholderText = "Search images", Width = 360, Margin = new Thickness(4,2), VerticalContentAlignment = VerticalAlignment.Center };
+        query.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; page = 1; Navigate(); } };
+        provider = new ComboBox { ItemsSource = new[] { "Google Images", "ImageFinder" }, SelectedIndex = 0, Margin = new Thickness(4,2), VerticalAlignment = VerticalAlignment.Center };
+        provider.SelectionChanged += (_, _) => { page = 1; Navigate(); };
+        pageLabel = new TextBlock { Text = "Page 1", Margin = new Thickness(6,0), VerticalAlignment = VerticalAlignment.Center };
+        status = new TextBlock { Text = "Search for images, then click one to preview it.", TextWrapping = TextWrapping.Wrap, Opacity = 0.75, Margin = new Thickness(4,8) };
+        caption = new TextBlock { Text = "No image selected", FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4,0,4,8) };
+        preview = new Image { Stretch = Stretch.Uniform };
+        tolerance = new Slider { Minimum = 0, Maximum = 100, Value = 24, Margin = new Thickness(4,0) };
+        var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8,6), Children = { query, provider, Button("‹", () => MovePage(-1)), pageLabel, Button("›", () => MovePage(1)) } };
+        var actions = new WrapPanel { Children = {
+            ImageButton("Remove background", RemoveBackgroundAsync),
+            ImageButton("Restore original", () => { Display(original!); status.Text = "Original restored."; return Task.CompletedTask; }),
+            ImageButton("Copy", async () => { await Clipboard!.SetBitmapAsync(bitmap!); status.Text = "Image copied."; }),
+            ImageButton("Save PNG", SaveAsync),
+            ImageButton("Expand", () => { Expand(); return Task.CompletedTask; }) } };
+        var label = new TextBlock { Text = "Background tolerance", Margin = new Thickness(4,8,4,0) };
+        var frame = new Border { Background = Brush.Parse("#E4EAF3"), CornerRadius = new CornerRadius(9), Padding = new Thickness(10), Child = preview };
+        DockPanel.SetDock(caption, Dock.Top); foreach (Control c in new Control[] { status, actions, tolerance, label }) DockPanel.SetDock(c, Dock.Bottom);
+        var panel = new DockPanel { Width = 380, Margin = new Thickness(10), Children = { caption, status, actions, tolerance, label, frame } };
+        DockPanel.SetDock(toolbar, Dock.Top); DockPanel.SetDock(panel, Dock.Right);
+        Content = new DockPanel { Children = { toolbar, panel, host } };
+        AddHandler(KeyDownEvent, (_, e) => { if (e.KeyModifiers == KeyModifiers.Alt && e.Key is Key.Left or Key.Right) { e.Handled = true; MovePage(e.Key == Key.Left ? -1 : 1); } }, RoutingStrategies.Tunnel);
+        void Start() { host.Ready -= Start; Run(InitializeAsync); }
+        host.Ready += Start;
+        host.Resized += () => { if (controller != null) controller.Bounds = host.ClientBounds; };
+        Closed += (_, _) => { closed = true; lifetime.Cancel(); selection?.Cancel(); controller?.Close(); blocker?.Dispose(); bitmap?.Dispose(); };
+    }
 
     private static Button Button(string label, Action action)
     {

@@ -35,9 +35,10 @@ public sealed class TorApplication : Application
             {
                 starting = Session.StartAsync();
                 await starting;
-                if (!shuttingDown) _ = ListenAsync();
             }
             catch (Exception ex) { Session.FailClosed("Tor unavailable - browsing blocked"); window.ShowMessage("Tor could not start safely. No pages have been opened.\n\n" + ex.Message); }
+            // Later starts ask this one for a window even when Tor failed closed.
+            if (!shuttingDown) _ = ListenAsync();
         });
         base.OnFrameworkInitializationCompleted();
     }

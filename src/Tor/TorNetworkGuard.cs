@@ -30,6 +30,7 @@ public static class TorNetworkGuard
         if (Environment.GetEnvironmentVariables().Keys.Cast<string>()
             .Any(k => k.StartsWith("WEBVIEW2_", StringComparison.OrdinalIgnoreCase)))
             throw new InvalidOperationException("Tor cannot start with WebView2 environment overrides.");
+        if (!OperatingSystem.IsWindows()) throw new InvalidOperationException("Tor's network guard needs Windows.");
 
         foreach (var root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             foreach (var path in new[] { @"Software\Policies\Microsoft\Edge\WebView2",

@@ -27,6 +27,58 @@ public sealed class TorWindow : Window
     private bool closed;
     private string? pendingUrl;
 
+    public TorWindow(TorApplication app)
+    {
+        this.app = app;
+        Title = "Slate Tor";
+        Width = 1180; Height = 800; MinWidth = 520; MinHeight = 360;
+        Background = Brush.Parse("#F4F2F8");
+        host = new Engine.NativeBrowserHost();
+        address = new TextBox { PlaceholderText = "Search with DuckDuckGo or enter address", Height = 30, MinHeight = 0,
+            FontSize = 13, Padding = new(12, 4), Margin = new(6, 0), CornerRadius = new(15),
+            VerticalContentAlignment = VerticalAlignment.Center };
+        address.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Enter) return;
+            e.Handled = true;
+            Run(() => NavigateAsync(address.Text ?? ""));
+        };
+        status = new TextBlock { FontSize = 12, Margin = new(12, 4), Foreground = Brush.Parse("#414752") };
+        message = new TextBlock { IsVisible = false, TextWrapping = TextWrapping.Wrap, FontSize = 14,
+            Margin = new(32, 24), MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Left };
+        shieldButton = NavButton("M 8,0 L 15,3 L 14,10 Q 12,14 8,17 Q 4,14 2,10 L 1,3 Z", ShowShield, "Slate Shield");
+        var toolbar = new Grid
+        {
+            ColumnDefinitions = new("Auto,Auto,Auto,*,Auto,Auto,Auto,Auto"), Margin = new(5, 4),
+            Children =
+            {
+                At(NavButton("M 7,1 L 1,7 L 7,13 M 1,7 L 14,7", () => page?.Core?.GoBack(), "Back"), 0),
+                At(NavButton("M 7,1 L 13,7 L 7,13 M 0,7 L 13,7", () => page?.Core?.GoForward(), "Forward"), 1),
+                At(NavButton("M 13,5 A 6,6 0 1 0 13,10 M 13,0 L 13,5 L 8,5", () => page?.Core?.Reload(), "Reload"), 2),
+                At(address, 3),
+                At(NavButton("M 4.5,4.5 A 3.5,3.5 0 1 1 11.5,4.5 A 3.5,3.5 0 1 1 4.5,4.5 M 1,15 Q 8,5 15,15", () => Run(app.NewIdentityAsync), "New identity"), 4),
+                At(shieldButton, 5),
+                At(NavButton("M 8,1 A 7,7 0 1 1 8,15 A 7,7 0 1 1 8,1 M 8,7 L 8,12 M 8,4 L 8,5", ShowDetails, "Tor connection details"), 6),
+                At(NavButton("M 8,1 L 8,15 M 1,8 L 15,8", () => app.NewWindow(), "New Tor window"), 7)
+            }
+        };
+        var content = new Panel { Children = { host, new ScrollViewer { Content = message } } };
+        Grid.SetRow(content, 1);
+        Grid.SetRow(status, 2);
+        Content = new Grid { RowDefinitions = new("Auto,*,Auto"), Children = { toolbar, content, status } };
+
+        host.Ready += () => { if (pendingUrl is { } url) Run(() => NavigateAsync(url)); };
+        host.Resized += ResizeHost;
+        app.Session.Changed += SessionChanged;
+        Closed += (_, _) =>
+        {
+            closed = true;
+            app.Session.Changed -= SessionChanged;
+            app.WindowClosed(this);
+        };
+        UpdateStatus();
+    }
+
     private static T At<T>(T control, int column)
         where T : Control
     {

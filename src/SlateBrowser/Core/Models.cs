@@ -14,3 +14,10 @@ public record Bookmark(long Id, string Title, string Url, string? Folder, long P
 public record HistoryEntry(long Id, string Url, string? Title, DateTimeOffset Visited, long VisitCount);
 public record DownloadRecord(Guid Id, string FilePath, string State, long Received, long Total, DateTimeOffset Started);
 public record PermissionRecord(string Origin, string Kind, string State);
+
+// ── Enumerations ───────────────────────────────────────────────────────
+// Dormant (no browser controller yet) is the state a tab starts in.
+public enum TabLifecycle { Dormant, Loading, Cold, Sleeping, Crashed, Visible, Ready, Active }
+public enum StartupMode { Continue, NewTab, SpecificPages }
+public enum SearchEngine { SlateSearch, DuckDuckGo }
+public enum PerformanceMode { Balanced, LowMemory, MaximumPerformance }

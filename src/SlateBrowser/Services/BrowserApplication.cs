@@ -81,6 +81,17 @@ public sealed class BrowserApplication
         BrowserWindow window = new(this, isPrivate, session);
         Windows.Add(window); window.Show(); return window;
     }
+    public void MoveTabToNewWindow(BrowserWindow window, TabModel tab)
+    {
+        int index = window.Vm.Tabs.IndexOf(tab);
+        if (index < 0) return;
+        window.Coordinator.Remove(tab); window.Vm.Tabs.Remove(tab);
+        if (window.Vm.Tabs.Count == 0) window.AddTab();
+        else if (window.Vm.SelectedTab is null) window.Vm.SelectedTab = window.Vm.Tabs[Math.Min(index, window.Vm.Tabs.Count - 1)];
+        BrowserWindow moved = new(this, window.Vm.IsPrivate);
+        moved.Vm.Tabs.Add(tab); moved.Vm.Tabs.RemoveAt(0); moved.Vm.SelectedTab = tab;
+        Windows.Add(moved); moved.Show(); SessionChanged();
+    }
     public void Activate(string[] args)
     {
         BrowserWindow window = Windows.FirstOrDefault(w => !w.Vm.IsPrivate) ?? NewWindow();

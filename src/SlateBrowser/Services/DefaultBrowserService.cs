@@ -8,6 +8,7 @@ public static class DefaultBrowserService
     {
         get
         {
+            if (!OperatingSystem.IsWindows()) return false;
             foreach (var protocol in new[] { "http", "https" })
             {
                 using var key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\{protocol}\UserChoice");

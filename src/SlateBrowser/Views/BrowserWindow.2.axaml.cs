@@ -95,6 +95,7 @@ public partial class BrowserWindow : Window
             Item("Bookmark this page", () => Dialogs.Run(this, BookmarkAsync)),
             Item("Manage bookmarks", () => OpenManager("Bookmarks"))
         }};
+        Dialogs.Run(this, RefreshBookmarksAsync);
     }
     private async Task RefreshAllBookmarksAsync() { foreach (var window in BrowserApp.Windows) await window.RefreshBookmarksAsync(); }
     private async Task EditBookmarkAsync(Models.Bookmark bookmark)
@@ -187,5 +188,69 @@ public partial class BrowserWindow : Window
         recentDownloads.Children.Clear();
         foreach (var item in VisibleDownloads.Take(5)) recentDownloads.Children.Add(DownloadCard(item));
         if (recentDownloads.Children.Count == 0) recentDownloads.Children.Add(new TextBlock { Text = "Your downloads will appear here.", Opacity = .65 });
+    }
+    public async Task RefreshBookmarksAsync()
+    {
+        var version = ++bookmarkRefresh;
+        var bookmarks = await BrowserApp.Store.BookmarksAsync();
+        if (version != bookmarkRefresh) return;
+        var bar = this.FindControl<StackPanel>("BookmarkBar")!;
+        void Open(string url) => Dialogs.Run(this, () => Coordinator.NavigateAsync(url));
+        MenuItem Edit(Models.Bookmark b) => Item("Edit", () => Dialogs.Run(this, () => EditBookmarkAsync(b)));
+        MenuItem Delete(Models.Bookmark b) => Item("Delete", () => Dialogs.Run(this, async () => { await BrowserApp.Store.DeleteBookmarkAsync(b.Id); await RefreshAllBookmarksAsync(); }));
+        bar.Children.Clear();
+        // A folder is one button; a folder name without a folder entry is shown by its first bookmark, which the button carries for dragging.
+        foreach (var (folder, b, links) in BookmarkTransfer.Layout(bookmarks))
+        {
+            var content = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+            if (folder.Length == 0) content.Children.Add(BrowserApp.Store.Favicons.CreateIcon(b.Url));
+            content.Children.Add(new TextBlock { Text = folder.Length == 0 ? b.Title : folder + "  ▾", MaxWidth = 180, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+            var button = new Button { Classes = { "chrome" }, DataContext = b, Content = content, Padding = new Avalonia.Thickness(8, 2), MinHeight = 26, FontSize = 12 };
+            button.AddHandler(PointerPressedEvent, (_, e) => { if (e.GetCurrentPoint(bar).Properties.IsLeftButtonPressed) { bookmarkDrag = b; bookmarkDragStart = e.GetPosition(bar); } }, RoutingStrategies.Bubble, true);
+            if (folder.Length == 0)
+            {
+                ToolTip.SetTip(button, b.Url);
+                button.Click += (_, _) => { if (!bookmarkDragging) Open(b.Url); };
+                button.ContextMenu = new ContextMenu { ItemsSource = new object[] { Edit(b),
+                    Item("Move left", () => Dialogs.Run(this, () => MoveBookmarkByAsync(b, -1))), Item("Move right", () => Dialogs.Run(this, () => MoveBookmarkByAsync(b, 1))), Delete(b) } };
+            }
+            else
+            {
+                button.Flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft, ItemsSource = links.Count == 0 ? new object[] { new MenuItem { Header = "Empty", IsEnabled = false } }
+                    : links.Select(l => { var item = Item(l.Title, () => Open(l.Url)); item.Icon = BrowserApp.Store.Favicons.CreateIcon(l.Url); ToolTip.SetTip(item, l.Url); return item; }).ToArray() };
+                if (b.Url.Length == 0) button.ContextMenu = new ContextMenu { ItemsSource = new object[] { Edit(b), Delete(b) } };
+            }
+            bar.Children.Add(button);
+        }
+    }
+    private void DownloadShelfClick(object? sender, RoutedEventArgs e) => ShowDownloadsPopup();
+    public Control DownloadCard(Models.DownloadItem item)
+    {
+        var name = new TextBlock { Text = item.FileName, FontWeight = Avalonia.Media.FontWeight.SemiBold, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+        var details = new TextBlock { FontSize = 12, Opacity = .7, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+        details.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(item.Details)) { Source = item });
+        var progress = new ProgressBar { Height = 4, Minimum = 0, Maximum = 100 };
+        progress.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Avalonia.Data.Binding(nameof(item.Progress)) { Source = item });
+        var pause = Dialogs.Button("Pause", () => BrowserApp.Downloads.Pause(item));
+        var resume = Dialogs.Button("Resume", () => BrowserApp.Downloads.Resume(item));
+        var cancel = Dialogs.Button("Cancel", () => BrowserApp.Downloads.Cancel(item));
+        var open = Dialogs.Button("Open", () => Dialogs.Run(this, () => Task.Run(() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(item.FilePath) { UseShellExecute = true })?.Dispose())));
+        var folder = Dialogs.Button("Show in folder", () => Dialogs.Run(this, () => Task.Run(() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.GetDirectoryName(item.FilePath)!) { UseShellExecute = true })?.Dispose())));
+        var remove = Dialogs.Button("Remove from list", () => Dialogs.Run(this, () => BrowserApp.Downloads.RemoveAsync(item)));
+        void Update()
+        {
+            pause.IsVisible = item.State == "In progress";
+            resume.IsVisible = item.State.StartsWith("Paused") && item.CanResume;
+            cancel.IsVisible = item.IsActive;
+            progress.IsVisible = item.IsActive;
+            open.IsVisible = folder.IsVisible = item.State == "Completed";
+            remove.IsVisible = !item.IsActive;
+        }
+        void Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => DispatcherDouble(Update);
+        var card = new StackPanel { Spacing = 6, Children = { name, details, progress, new WrapPanel { Children = { pause, resume, cancel, open, folder, remove } } } };
+        card.AttachedToVisualTree += (_, _) => { item.PropertyChanged -= Changed; item.PropertyChanged += Changed; Update(); };
+        card.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= Changed;
+        Update();
+        return card;
     }
 }

@@ -6,10 +6,10 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Web.WebView2.Core;
 using SkiaSharp;
-using SlateBrowser.Extensions;
 using SlateBrowser.Models;
 using SlateBrowser.Services;
 using SlateBrowser.ViewModels;
@@ -44,6 +44,7 @@ public partial class BrowserWindow : Window
     string internalPageKey = string.Empty;
     Size normalFrameInsets = new(16, 9);
     bool tabLayoutPending;
+    string shownAddress = "";
     public BrowserWindowViewModel Vm { get; }
     public BrowserApplication BrowserApp { get; }
     public TabCoordinator Coordinator { get; }
@@ -63,7 +64,7 @@ public partial class BrowserWindow : Window
         {
             Width = Math.Clamp(snapshot.Width, 680, 3840); Height = Math.Clamp(snapshot.Height, 440, 2160);
             foreach (var saved in snapshot.Tabs) Vm.Tabs.Add(TabModel.Restore(saved));
-            Vm.SelectedTab = Vm.Tabs.FirstOrDefault(t => t.Id + "" == snapshot.SelectedId) ?? Vm.Tabs.FirstOrDefault();
+            Vm.SelectedTab = Vm.Tabs.FirstOrDefault(t => t.Id == snapshot.SelectedTab) ?? Vm.Tabs.FirstOrDefault();
         }
         if (Vm.Tabs.Count == 0) AddTab();
         Opened += async (_,_) => await Coordinator.ConnectAdoptedTabsAsync();
@@ -71,6 +72,7 @@ public partial class BrowserWindow : Window
         AddressBox.GotFocus += (_,_) => AddressBox.SelectAll(); AddressBox.LostFocus += (_,_) => UpdateState();
         Closing += async (_,e) => { if (closing) return; e.Cancel = !await ConfirmCloseAsync(); };
         Closed += (_,_) => SavePlacement();
+        Closed += (_, _) => Coordinator.Dispose();
         AddHandler(KeyDownEvent, WindowKeyDown, RoutingStrategies.Tunnel);
         KeyBindings.Add(new() { Gesture = new(Key.Tab, KeyModifiers.Control), Command = new RelayCommand(() => CycleTab(false)) });
         KeyBindings.Add(new() { Gesture = new(Key.Tab, KeyModifiers.Control | KeyModifiers.Shift), Command = new RelayCommand(() => CycleTab(true)) });
@@ -101,7 +103,9 @@ public partial class BrowserWindow : Window
     {
         var tab = Vm.SelectedTab;
         var core = Coordinator.Current?.Core;
-        Vm.Address = tab?.Url == "slate:newtab" ? "" : tab?.Url ?? "";
+        // Typing in the address bar changes Vm too: keep what is typed until the page's address changes.
+        var address = tab?.Url == "slate:newtab" ? "" : tab?.Url ?? "";
+        if (address != shownAddress || !AddressBox.IsFocused) Vm.Address = shownAddress = address;
         Vm.IsLoading = tab?.Lifecycle == TabLifecycle.Loading;
         Vm.NewTabVisible = tab?.Url == "slate:newtab";
         Vm.ManagerVisible = tab is not null && InternalPages.Name(tab.Url) is not null;
@@ -266,7 +270,105 @@ public partial class BrowserWindow : Window
     {
         WindowState = value ? WindowState.FullScreen : WindowState.Normal;
         foreach (string name in new[] { "TabChrome", "NavigationChrome" })
-            FindControl<Control>(name)!.IsVisible = !value;
-        FindControl<Control>("BookmarkChrome")!.IsVisible = !value && BrowserApp.Settings.ShowBookmarksBar;
+            this.FindControl<Control>(name)!.IsVisible = !value;
+        this.FindControl<Control>("BookmarkChrome")!.IsVisible = !value && BrowserApp.Settings.ShowBookmarksBar;
     }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NativePlacement
+    {
+        public int Length, Flags, ShowCommand, MinX, MinY, MaxX, MaxY, Left, Top, Right, Bottom;
+    }
+    (int X, int Y, double Width, double Height) normalPlacement;
+    private void InitializePlacement(WindowSnapshot? snapshot)
+    {
+        if (snapshot is { X: { } x, Y: { } y }) { WindowStartupLocation = WindowStartupLocation.Manual; Position = new PixelPoint(x, y); }
+        if (snapshot?.Maximized == true) WindowState = WindowState.Maximized;
+        normalPlacement = (Position.X, Position.Y, Width, Height);
+        PositionChanged += (_, _) => { SavePlacement(); BrowserApp.SessionChanged(); };
+        SizeChanged += (_, _) => { SavePlacement(); BrowserApp.SessionChanged(); QueueTabLayout(); };
+    }
+    /// <summary>Remembers the bounds the window has when it is neither maximized nor minimized.</summary>
+    private void SavePlacement()
+    {
+        if (OperatingSystem.IsWindows() && TryGetPlatformHandle() is { } handle)
+        {
+            var placement = new NativePlacement { Length = Marshal.SizeOf<NativePlacement>() };
+            if (GetWindowPlacement(handle.Handle, ref placement))
+            {
+                normalPlacement = (placement.Left, placement.Top,
+                    (placement.Right - placement.Left) / DesktopScaling - normalFrameInsets.Width,
+                    (placement.Bottom - placement.Top) / DesktopScaling - normalFrameInsets.Height);
+                return;
+            }
+        }
+        if (WindowState == WindowState.Normal && IsVisible) normalPlacement = (Position.X, Position.Y, Width, Height);
+    }
+    public WindowSnapshot CaptureSnapshot()
+    {
+        SavePlacement();
+        return Vm.Snapshot(normalPlacement.Width, normalPlacement.Height) with
+        { X = normalPlacement.X, Y = normalPlacement.Y, Maximized = WindowState == WindowState.Maximized };
+    }
+    private Task<bool> ConfirmCloseAsync()
+    {
+        if (AllowClose) { closing = true; return Task.FromResult(true); }
+        // The decision needs a dialog, so the window stays open and the app closes it once decided.
+        Dialogs.Run(this, () => BrowserApp.CloseWindowAsync(this));
+        return Task.FromResult(false);
+    }
+
+    private void InitializeTabStrip()
+    {
+        TabsList.ContainerPrepared += (_, e) =>
+        {
+            e.Container.RemoveHandler(PointerPressedEvent, TabPointerPressed);
+            e.Container.RemoveHandler(PointerReleasedEvent, TabPointerReleased);
+            e.Container.AddHandler(PointerPressedEvent, TabPointerPressed, RoutingStrategies.Tunnel, true);
+            e.Container.AddHandler(PointerReleasedEvent, TabPointerReleased, RoutingStrategies.Tunnel, true);
+            if (e.Container.DataContext is TabModel tab) e.Container.Width = tab.DisplayWidth + 16;
+        };
+        TabsList.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => UpdateTabScroll());
+        Vm.Tabs.CollectionChanged += (_, _) => QueueTabLayout();
+        Vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Vm.SelectedTab)) Dialogs.Run(this, () => Coordinator.SelectAsync(Vm.SelectedTab));
+        };
+        QueueTabLayout();
+    }
+    private void QueueTabLayout()
+    {
+        if (tabLayoutPending) return;
+        tabLayoutPending = true;
+        Dispatcher.UIThread.Post(() =>
+        {
+            tabLayoutPending = false;
+            var chrome = this.FindControl<Grid>("TabChrome")!;
+            // The caption buttons, the Private label, the strip's margin and the new-tab button are not tab space.
+            var layout = TabStripLayout.Calculate(chrome.Bounds.Width - 138 - chrome.ColumnDefinitions[1].ActualWidth - 5 - 36, Vm.Tabs.Count);
+            foreach (var tab in Vm.Tabs)
+            {
+                tab.DisplayWidth = layout.TabWidth - 18;
+                tab.CachedFavicon = BrowserApp.Store.Favicons.Get(tab.Url);
+                if (TabsList.ContainerFromItem(tab) is Control item) item.Width = tab.DisplayWidth + 16;
+            }
+            Vm.TabStripMaxWidth = layout.ViewportWidth;
+            Vm.TabsOverflow = layout.Overflow;
+            UpdateTabScroll();
+        }, DispatcherPriority.Loaded);
+    }
+    private ScrollViewer? TabScroller => TabsList.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
+    private void UpdateTabScroll()
+    {
+        var scroller = TabScroller;
+        Vm.CanScrollTabsLeft = scroller?.Offset.X > 0.5;
+        Vm.CanScrollTabsRight = scroller is not null && scroller.Offset.X + scroller.Viewport.Width < scroller.Extent.Width - 0.5;
+    }
+    private void ScrollTabs(double direction)
+    {
+        if (TabScroller is not { } scroller) return;
+        scroller.Offset = scroller.Offset.WithX(Math.Clamp(scroller.Offset.X + direction * Math.Max(64, scroller.Viewport.Width / 2), 0, Math.Max(0, scroller.Extent.Width - scroller.Viewport.Width)));
+    }
+    private void ScrollTabsLeftClick(object? sender, RoutedEventArgs e) => ScrollTabs(-1);
+    private void ScrollTabsRightClick(object? sender, RoutedEventArgs e) => ScrollTabs(1);
 }

@@ -291,7 +291,7 @@ public sealed class ManagerPage : UserControl
             {
                 var core = browser.Coordinator.Live.FirstOrDefault()?.Core;
                 if (core is null) { status.Text = "Open a web page in another tab first, then try again."; return; }
-                var kinds = CoreWebView2BrowsingDataKinds.None;
+                var kinds = default(CoreWebView2BrowsingDataKinds);
                 if (cookies.IsChecked == true) kinds |= CoreWebView2BrowsingDataKinds.Cookies | CoreWebView2BrowsingDataKinds.AllDomStorage;
                 if (cache.IsChecked == true) kinds |= CoreWebView2BrowsingDataKinds.DiskCache;
                 await core.Profile.ClearBrowsingDataAsync(kinds, since.UtcDateTime, DateTime.UtcNow);

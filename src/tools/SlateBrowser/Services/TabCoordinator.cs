@@ -231,6 +231,31 @@ public sealed class TabCoordinator : IDisposable
         else { tab.Error = ""; Current.Core.Reload(); window.UpdateState(); }
     }
 
+    public async Task ReloadAsync(TabModel tab)
+    {
+        if (tab == window.Vm.SelectedTab) await ReloadAsync();
+        else if (live.TryGetValue(tab.Id, out BrowserTab? browser) && browser.Core is not null) { tab.Error = ""; browser.Core.Reload(); }
+    }
+
+    /// <summary>Connects the tabs a window holds when it opens, the selected one first; restored background tabs wait until selected.</summary>
+    public async Task ConnectAdoptedTabsAsync()
+    {
+        TabModel? selected = window.Vm.SelectedTab;
+        await SelectAsync(selected);
+        foreach (TabModel tab in window.Vm.Tabs.Where(t => t != selected && !t.RestoreViewport && !InternalPages.IsInternal(t.Url) && !live.ContainsKey(t.Id)).ToArray())
+            (await EnsureAsync(tab))?.Navigate(tab.Url);
+    }
+
+    /// <summary>Wakes this window's sleeping tabs.</summary>
+    public Task WakeAsync()
+    {
+        foreach (BrowserTab tab in live.Values.Where(t => t.Model.Lifecycle == TabLifecycle.Sleeping))
+            tab.Show(tab.Model.Selected, host.ClientBounds);
+        return Task.CompletedTask;
+    }
+
+    public Task SleepAsync(BrowserTab tab) => tab.SleepAsync(app.Settings, true);
+
     public async Task SleepAsync(TabModel tab)
     {
         if (live.TryGetValue(tab.Id, out BrowserTab? controller))
