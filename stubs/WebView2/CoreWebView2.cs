@@ -1,8 +1,8 @@
 // Stand-in for the Microsoft Edge WebView2 runtime off Windows (Microsoft.Web.WebView2.Core).
-// It renders nothing and runs no script. Each navigation loads the document (HTTP(S) with the profile's
-// cookies, file:, about:blank), passes the main request and the sub-resources the document names through
-// the interception the runtime offers (DevTools Fetch domain, WebResourceRequested), and raises the
-// navigation events in the runtime's order on the UI thread the controller was created on.
+// It renders nothing and runs no script. A navigation loads the document (HTTP(S) with the profile's cookies,
+// file:, about:blank), passes the main request and the sub-resources the document names through the interception
+// the runtime offers (DevTools Fetch domain, then WebResourceRequested), and raises the navigation events in the
+// runtime's order on the UI thread the controller was created on. Loading runs off that thread.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -13,63 +13,58 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2
 {
-    static readonly TimeSpan PauseTimeout = TimeSpan.FromSeconds(5);
+    sealed class LoadFailure(string url, S status) : Exception { public readonly string Url = url; public readonly S Status = status; }
+
     readonly CoreWebView2Controller controller;
     internal readonly UiContext Ui;
     readonly CancellationTokenSource life = new();
     readonly object gate = new();
     readonly List<string> history = [];
-    int historyIndex = -1;
+    int index = -1;
     volatile Page page = Page.Empty("about:blank");
-    long navigationIds, pausedIds, scriptIds;
+    long navigationIds, pauseIds, scriptIds;
     Task navigation = Task.CompletedTask;
-    CancellationTokenSource? navigationCts;
+    CancellationTokenSource? current;
     volatile bool securityEnabled, fetchEnabled;
-    List<(Regex Url, string? Type)> fetchPatterns = [];
+    volatile List<(Regex Url, string? Type)> fetchPatterns = [];
     readonly ConcurrentDictionary<string, TaskCompletionSource<(string Method, JsonElement Params)>> paused = new();
     readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> receivers = [];
-    readonly List<(string Pattern, Regex Url, CoreWebView2WebResourceContext Context, CoreWebView2WebResourceRequestSourceKinds Kinds)> filters = [];
-    volatile string? userAgentOverride, languageOverride;
-    volatile Dictionary<string, string> extraHeaders = [];
+    readonly List<(string Uri, Regex Match, CoreWebView2WebResourceContext Context, CoreWebView2WebResourceRequestSourceKinds Kinds)> filters = [];
     readonly string frameId = Guid.NewGuid().ToString("N").ToUpperInvariant();
 
     internal CoreWebView2(CoreWebView2Controller controller, CoreWebView2Environment environment, CoreWebView2Profile profile, UiContext ui)
     {
-        this.controller = controller;
-        Environment = environment;
-        Profile = profile;
-        Ui = ui;
-        Settings = new(environment.DefaultUserAgent);
+        this.controller = controller; Environment = environment; Profile = profile; Ui = ui;
+        Settings = new(CoreWebView2Environment.UserAgent);
         Find = new(this);
     }
 
     public uint BrowserProcessId => (uint)System.Environment.ProcessId;
-    public bool CanGoBack { get { lock (gate) return historyIndex > 0; } }
-    public bool CanGoForward { get { lock (gate) return historyIndex < history.Count - 1; } }
-    public bool ContainsFullScreenElement => false;
-    public string DocumentTitle => page.Title;
+    public bool CanGoBack { get { lock (gate) return index > 0; } }
+    public bool CanGoForward { get { lock (gate) return index < history.Count - 1; } }
     public string Source => page.Url;
+    public string DocumentTitle => page.Title;
     public CoreWebView2Settings Settings { get; }
+    public CoreWebView2Environment Environment { get; }
     public CoreWebView2Profile Profile { get; }
     public CoreWebView2CookieManager CookieManager => Profile.CookieManager;
-    public CoreWebView2Environment Environment { get; }
     public CoreWebView2Find Find { get; }
     public bool IsSuspended { get; private set; }
-    public bool IsDocumentPlayingAudio => false;
     public bool IsMuted { get; set; }
+    public bool IsDocumentPlayingAudio => false;
+    public bool ContainsFullScreenElement => false;
     internal string VisibleText => page.Text;
 
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
     public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
-    public event EventHandler<object>? HistoryChanged;
-    public event EventHandler<object>? DocumentTitleChanged;
+    public event EventHandler<object>? HistoryChanged, DocumentTitleChanged, FaviconChanged;
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
     public event EventHandler<CoreWebView2WebResourceResponseReceivedEventArgs>? WebResourceResponseReceived;
     public event EventHandler<CoreWebView2DOMContentLoadedEventArgs>? DOMContentLoaded;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
-    public event EventHandler<object>? FaviconChanged;
     public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
-#pragma warning disable CS0067 // nothing renders, so nothing asks for these
+#pragma warning disable CS0067 // never raised: nothing is drawn, no script runs, no process can fail
+    public event EventHandler<object>? ContainsFullScreenElementChanged, IsDocumentPlayingAudioChanged;
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? FrameNavigationStarting;
     public event EventHandler<CoreWebView2FrameCreatedEventArgs>? FrameCreated;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
@@ -80,24 +75,20 @@ public class CoreWebView2
     public event EventHandler<CoreWebView2ServerCertificateErrorDetectedEventArgs>? ServerCertificateErrorDetected;
     public event EventHandler<CoreWebView2BasicAuthenticationRequestedEventArgs>? BasicAuthenticationRequested;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
-    public event EventHandler<object>? ContainsFullScreenElementChanged;
-    public event EventHandler<object>? IsDocumentPlayingAudioChanged;
 #pragma warning restore CS0067
 
     void Live()
     {
-        if (life.IsCancellationRequested)
-            throw new InvalidOperationException("CoreWebView2 members cannot be accessed after the WebView2 control is disposed.");
+        if (life.IsCancellationRequested) throw new InvalidOperationException("CoreWebView2 members cannot be accessed after the WebView2 control is disposed.");
     }
 
     internal void Shutdown()
     {
-        if (life.IsCancellationRequested) return;
         life.Cancel();
-        foreach (var id in paused.Keys) if (paused.TryRemove(id, out var answer)) answer.TrySetCanceled();
+        foreach (var answer in paused.Values) answer.TrySetCanceled();
     }
 
-    // ----- history and navigation -----
+    // ----- navigation and history -----
 
     public void Navigate(string uri)
     {
@@ -106,20 +97,19 @@ public class CoreWebView2
         Begin(parsed.Scheme is "http" or "https" or "file" ? parsed.AbsoluteUri : uri, -1, false);
     }
 
-    public void Reload() { Live(); lock (gate) Begin(historyIndex >= 0 ? history[historyIndex] : Source, historyIndex, false); }
-    public void GoBack() { Live(); lock (gate) if (historyIndex > 0) Begin(history[historyIndex - 1], historyIndex - 1, true); }
-    public void GoForward() { Live(); lock (gate) if (historyIndex < history.Count - 1) Begin(history[historyIndex + 1], historyIndex + 1, true); }
-    public void Stop() { Live(); lock (gate) navigationCts?.Cancel(); }
+    public void Reload() { Live(); lock (gate) Begin(index >= 0 ? history[index] : Source, index, false); }
+    public void GoBack() { Live(); lock (gate) if (index > 0) Begin(history[index - 1], index - 1, true); }
+    public void GoForward() { Live(); lock (gate) if (index < history.Count - 1) Begin(history[index + 1], index + 1, true); }
+    public void Stop() { Live(); lock (gate) current?.Cancel(); }
 
-    /// <summary>Starts a navigation after the previous one (cancelled here) has wound down. entry -1 pushes a history entry.</summary>
+    /// <summary>Cancels the running navigation and starts this one once it has wound down; entry -1 adds a history entry.</summary>
     void Begin(string url, int entry, bool fromHistory)
     {
         IsSuspended = false;
         lock (gate)
         {
-            navigationCts?.Cancel();
-            var cts = CancellationTokenSource.CreateLinkedTokenSource(life.Token);
-            navigationCts = cts;
+            current?.Cancel();
+            var cts = current = CancellationTokenSource.CreateLinkedTokenSource(life.Token);
             Task previous = navigation;
             navigation = Task.Run(async () => { await previous.ContinueWith(_ => { }); await NavigateAsync(url, entry, fromHistory, cts.Token); });
         }
@@ -127,148 +117,114 @@ public class CoreWebView2
 
     Task On(CancellationToken ct, Action raise) { ct.ThrowIfCancellationRequested(); return Ui.Run(raise); }
 
-    async Task<bool> StartingAsync(string url, bool redirected, ulong id, CancellationToken ct)
+    Task CompletedAsync(bool success, ulong id, S status, int httpStatus) =>
+        Ui.Run(() => NavigationCompleted?.Invoke(this, new(success, id, status, httpStatus)));
+
+    async Task StartingAsync(string url, bool redirected, ulong id, CancellationToken ct)
     {
         var args = new CoreWebView2NavigationStartingEventArgs(url, redirected, id);
         await On(ct, () => NavigationStarting?.Invoke(this, args));
-        return !args.Cancel;
+        if (args.Cancel) throw new OperationCanceledException();
     }
-
-    Task CompletedAsync(bool success, ulong id, S status, int httpStatus) =>
-        Ui.Run(() => NavigationCompleted?.Invoke(this, new(success, id, status, httpStatus)));
 
     async Task NavigateAsync(string url, int entry, bool fromHistory, CancellationToken ct)
     {
         ulong id = (ulong)Interlocked.Increment(ref navigationIds);
         try
         {
-            if (!await StartingAsync(url, false, id, ct)) { await CompletedAsync(false, id, S.OperationCanceled, 0); return; }
-            Page current = page;
-            if (entry < 0 && url.Contains('#') && current.Body is not null && Net.WithoutFragment(url) == Net.WithoutFragment(current.Url))
-            {   // same-document (fragment) navigation: nothing is loaded
-                await CommitAsync(current with { Url = url }, entry, false, ct);
-                await CompletedAsync(true, id, S.Unknown, 0);
-                return;
-            }
+            await StartingAsync(url, false, id, ct);
             Fetched? response = null;
-            CoreWebView2HttpRequestHeaders headers = new();
+            var headers = new CoreWebView2HttpRequestHeaders();
             for (int hop = 0; !url.StartsWith("about:", StringComparison.OrdinalIgnoreCase); hop++)
             {
-                if (hop > 0 && !await StartingAsync(url, true, id, ct)) { await CompletedAsync(false, id, S.OperationCanceled, 0); return; }
-                if (hop > 20) { await FailAsync(url, entry, id, S.RedirectFailed, ct); return; }
-                if (!Net.IsHttp(url) && !url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-                {   // another application's scheme: the runtime hands it out and aborts the navigation
-                    await CompletedAsync(false, id, S.ConnectionAborted, 0);
-                    return;
-                }
+                if (hop > 0) await StartingAsync(url, true, id, ct);
+                if (hop > 20) throw new LoadFailure(url, S.RedirectFailed);
+                if (!Net.IsHttp(url) && !Net.IsFile(url)) { await CompletedAsync(false, id, S.ConnectionAborted, 0); return; } // another app's scheme
                 headers = RequestHeaders(url, null, true);
                 var (blocked, replaced) = await InterceptAsync(url, "Document", CoreWebView2WebResourceContext.Document, headers, ct);
-                if (blocked is { } reason) { await FailAsync(url, entry, id, reason, ct); return; }
+                if (blocked is { } reason) throw new LoadFailure(url, reason);
                 try
                 {
-                    response = replaced
-                        ?? (fromHistory && Profile.Cache.TryGetValue(Net.WithoutFragment(url), out var cached)
-                            ? Fetched.From(cached.Status, cached.Reason, cached.Headers, new MemoryStream(cached.Body))
-                            : await Net.FetchAsync(Profile, url, headers, 0, ct));
+                    response = replaced ?? (fromHistory && Profile.Cache.TryGetValue(Net.WithoutFragment(url), out var c)
+                        ? new Fetched(c.Status, c.Reason, c.Headers, new MemoryStream(c.Body))
+                        : await Net.FetchAsync(Profile, url, headers, 0, ct));
                 }
-                catch (Exception e) when (!ct.IsCancellationRequested)
+                catch (Exception e) when (!ct.IsCancellationRequested) { throw new LoadFailure(url, Net.ErrorOf(e, Profile, url)); }
+                if (replaced is not null || response.Status is not (301 or 302 or 303 or 307 or 308) || response.Header("Location") is not { } location) break;
+                response.Body.Dispose();
+                url = Uri.TryCreate(new Uri(url), location, out var next) ? next.AbsoluteUri : throw new LoadFailure(url, S.RedirectFailed);
+            }
+            var request = new CoreWebView2WebResourceRequest(url, headers);
+            Page loaded = Page.Empty(url);
+            if (response is not null)
+            {
+                int status = Net.IsFile(url) ? 0 : response.Status;
+                string type = Net.MediaType(response.Header("Content-Type"));
+                if (response.Status is >= 200 and < 300 && (type is not ("" or "text/html" or "application/xhtml+xml" or "text/plain")
+                    || response.Header("Content-Disposition")?.TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase) == true))
                 {
-                    await FailAsync(url, entry, id, Net.ErrorOf(e, Profile, url), ct);
+                    await DownloadAsync(url, response, request, id, status, ct);
                     return;
                 }
-                if (replaced is null && response.Status is 301 or 302 or 303 or 307 or 308 && response.Header("Location") is { } location)
+                byte[] body;
+                try { body = await Net.ReadAllAsync(response.Body, ct); }
+                catch (Exception e) when (!ct.IsCancellationRequested) { throw new LoadFailure(url, Net.ErrorOf(e, Profile, url)); }
+                if (response.FromNetwork && response.Status == 200 && response.Header("Cache-Control")?.Contains("no-store") != true)
                 {
-                    response.Dispose();
-                    url = new Uri(new Uri(url), location).AbsoluteUri;
-                    continue;
+                    Profile.Cache[Net.WithoutFragment(url)] = new(response.Status, response.Reason, [.. response.Headers], body, DateTime.UtcNow);
+                    foreach (var old in Profile.Cache.OrderBy(e => e.Value.Time).Take(Profile.Cache.Count - 200)) Profile.Cache.TryRemove(old.Key, out _);
                 }
-                break;
+                var view = new CoreWebView2WebResourceResponseView(response.Status, response.Reason, response.Headers, body);
+                await On(ct, () => WebResourceResponseReceived?.Invoke(this, new(request, view)));
+                loaded = Net.Parse(url, status, body, response.Header("Content-Type"));
             }
-            var request = new CoreWebView2WebResourceRequest(url, "GET", headers);
-            if (response is null)
-            {
-                await CommitAsync(Page.Empty(url), entry, true, ct);
-                await SecurityAsync(url, true, ct);
-                await On(ct, () => DOMContentLoaded?.Invoke(this, new(id)));
-                await CompletedAsync(true, id, S.Unknown, 0);
-                return;
-            }
-            bool isFile = url.StartsWith("file:", StringComparison.OrdinalIgnoreCase);
-            string? disposition = response.Header("Content-Disposition");
-            string media = Net.MediaType(response.Header("Content-Type"));
-            if (response.Status is >= 200 and < 300 && (disposition?.TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase) == true
-                || media is not ("" or "text/html" or "application/xhtml+xml" or "text/plain")))
-            {
-                await DownloadAsync(url, response, request, id, isFile ? 0 : response.Status, ct);
-                return;
-            }
-            byte[] body;
-            try { body = await Net.ReadAllAsync(response.Body, ct); }
-            catch (Exception e) when (!ct.IsCancellationRequested)
-            {
-                await FailAsync(url, entry, id, Net.ErrorOf(e, Profile, url), ct);
-                return;
-            }
-            finally { response.Dispose(); }
-            if (response.Cacheable && response.Status == 200 && Net.IsHttp(url) && response.Header("Cache-Control")?.Contains("no-store") != true)
-            {
-                Profile.Cache[Net.WithoutFragment(url)] = new(response.Status, response.Reason, [.. response.Headers], body, DateTime.UtcNow);
-                foreach (var old in Profile.Cache.OrderBy(c => c.Value.Time).Take(Profile.Cache.Count - 200)) Profile.Cache.TryRemove(old.Key, out _);
-            }
-            var view = new CoreWebView2WebResourceResponseView(response.Status, response.Reason, response.Headers, body);
-            await On(ct, () => WebResourceResponseReceived?.Invoke(this, new(request, view)));
-            Page loaded = Net.Parse(url, isFile ? 0 : response.Status, body, response.Header("Content-Type"));
-            await CommitAsync(loaded, entry, true, ct);
+            await CommitAsync(loaded, entry, ct);
             await SecurityAsync(url, true, ct);
             var subresources = loaded.Resources.Select(r => InterceptAsync(r.Url, r.Type, r.Context, RequestHeaders(r.Url, url, false), ct));
-            foreach (var (_, fulfilled) in await Task.WhenAll(subresources)) fulfilled?.Dispose();
+            foreach (var (_, replaced) in await Task.WhenAll(subresources)) replaced?.Body.Dispose(); // nothing is fetched for them
             await On(ct, () => DOMContentLoaded?.Invoke(this, new(id)));
             ct.ThrowIfCancellationRequested();
             await CompletedAsync(true, id, S.Unknown, loaded.Status);
-            await On(ct, () => FaviconChanged?.Invoke(this, null!));
+            if (response is not null) await On(ct, () => FaviconChanged?.Invoke(this, null!));
         }
         catch (Exception) when (life.IsCancellationRequested) { } // closed: nothing more is raised
+        catch (LoadFailure failure)
+        {   // the runtime's error page is committed, then the navigation completes unsuccessfully
+            await CommitAsync(Page.Empty(failure.Url), entry, default);
+            await SecurityAsync(failure.Url, false, default);
+            await CompletedAsync(false, id, failure.Status, 0);
+        }
         catch (Exception e) when (e is OperationCanceledException || ct.IsCancellationRequested)
         {
-            await CompletedAsync(false, id, S.OperationCanceled, 0); // Stop() or a newer navigation
+            await CompletedAsync(false, id, S.OperationCanceled, 0); // cancelled by a handler, Stop() or a newer navigation
         }
-        catch (Exception)
-        {
-            await CompletedAsync(false, id, S.Unknown, 0);
-        }
+        catch (Exception) { await CompletedAsync(false, id, S.Unknown, 0); }
     }
 
-    /// <summary>A failed load shows the runtime's error page: it is committed, then completes unsuccessfully.</summary>
-    async Task FailAsync(string url, int entry, ulong id, S status, CancellationToken ct)
-    {
-        await CommitAsync(Page.Empty(url), entry, true, ct);
-        await SecurityAsync(url, false, ct);
-        await CompletedAsync(false, id, status, 0);
-    }
-
-    async Task CommitAsync(Page loaded, int entry, bool newDocument, CancellationToken ct)
+    async Task CommitAsync(Page loaded, int entry, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         lock (gate)
         {
-            if (entry < 0 || history.Count == 0)
+            if (entry >= 0 && history.Count > 0) history[index = Math.Min(entry, history.Count - 1)] = loaded.Url;
+            else
             {
-                history.RemoveRange(historyIndex + 1, history.Count - historyIndex - 1);
+                history.RemoveRange(index + 1, history.Count - index - 1);
                 history.Add(loaded.Url);
-                historyIndex = history.Count - 1;
+                index = history.Count - 1;
             }
-            else history[historyIndex = Math.Min(entry, history.Count - 1)] = loaded.Url;
             page = loaded;
         }
         await Ui.Run(() =>
         {
-            SourceChanged?.Invoke(this, new(newDocument));
+            SourceChanged?.Invoke(this, new(true));
             HistoryChanged?.Invoke(this, null!);
-            if (newDocument) DocumentTitleChanged?.Invoke(this, null!);
-            if (newDocument) Find.Set(0, -1);
+            DocumentTitleChanged?.Invoke(this, null!);
+            Find.Set(0, -1);
         });
     }
 
+    /// <summary>The response becomes a download; the navigation completes without changing the page, as in the runtime.</summary>
     async Task DownloadAsync(string url, Fetched response, CoreWebView2WebResourceRequest request, ulong id, int httpStatus, CancellationToken ct)
     {
         var operation = new CoreWebView2DownloadOperation(url, response, Ui,
@@ -281,9 +237,8 @@ public class CoreWebView2
             await On(ct, () => DownloadStarting?.Invoke(this, args));
         }
         catch { operation.Refuse(); throw; }
-        // The download outlives the navigation: it waits for the handlers' deferrals, then writes.
         _ = Task.Run(async () =>
-        {
+        {   // the download outlives the navigation: it waits for the handlers' deferrals, then writes
             try { await args.Deferrals.WhenDone().WaitAsync(life.Token); }
             catch (OperationCanceledException) { operation.Refuse(); return; }
             if (args.Cancel || string.IsNullOrWhiteSpace(args.ResultFilePath)) operation.Refuse();
@@ -295,54 +250,41 @@ public class CoreWebView2
     CoreWebView2HttpRequestHeaders RequestHeaders(string url, string? referrer, bool document)
     {
         var headers = new CoreWebView2HttpRequestHeaders();
-        headers.SetHeader("User-Agent", userAgentOverride ?? Settings.UserAgent);
-        headers.SetHeader("Accept", document ? "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8" : "*/*");
-        headers.SetHeader("Accept-Language", languageOverride ?? Environment.Options.Language ?? "en-US");
-        if (referrer is not null && Net.IsHttp(referrer) && Net.IsHttp(url)) headers.SetHeader("Referer", Net.WithoutFragment(referrer));
-        foreach (var h in extraHeaders) headers.SetHeader(h.Key, h.Value);
+        headers.Store.Add("User-Agent", Settings.UserAgent);
+        headers.Store.Add("Accept", document ? "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8" : "*/*");
+        headers.Store.Add("Accept-Language", Environment.Language ?? "en-US");
+        if (referrer is not null && Net.IsHttp(referrer) && Net.IsHttp(url)) headers.Store.Add("Referer", Net.WithoutFragment(referrer));
         return headers;
     }
 
-    // ----- interception: DevTools Fetch first, then WebResourceRequested -----
+    // ----- interception: the DevTools Fetch domain first, then WebResourceRequested -----
 
-    async Task<(S? Blocked, Fetched? Response)> InterceptAsync(string url, string type, CoreWebView2WebResourceContext context,
+    async Task<(S? Blocked, Fetched? Replaced)> InterceptAsync(string url, string type, CoreWebView2WebResourceContext context,
         CoreWebView2HttpRequestHeaders headers, CancellationToken ct)
     {
-        if (fetchEnabled && FetchMatches(url, type) && Receiver("Fetch.requestPaused") is { Listened: true } receiver)
+        if (fetchEnabled && fetchPatterns.Exists(p => (p.Type is null || p.Type.Equals(type, StringComparison.OrdinalIgnoreCase)) && p.Url.IsMatch(url))
+            && Receiver("Fetch.requestPaused") is { Listened: true } receiver)
         {
-            string requestId = "interception-job-" + Interlocked.Increment(ref pausedIds) + ".0";
-            var answer = new TaskCompletionSource<(string Method, JsonElement Params)>(TaskCreationOptions.RunContinuationsAsynchronously);
-            paused[requestId] = answer;
+            string requestId = "interception-job-" + Interlocked.Increment(ref pauseIds) + ".0";
+            var answer = paused[requestId] = new(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
-                var sent = new Dictionary<string, string>();
-                foreach (var h in headers) sent[h.Key] = h.Value;
+                var sent = headers.GroupBy(h => h.Key).ToDictionary(g => g.Key, g => g.Last().Value);
                 string json = JsonSerializer.Serialize(new { requestId, request = new { url, method = "GET", headers = sent }, frameId, resourceType = type });
                 await On(ct, () => receiver.Raise(json));
-                var (method, p) = await answer.Task.WaitAsync(PauseTimeout, ct);
+                var (method, p) = await answer.Task.WaitAsync(TimeSpan.FromSeconds(5), ct);
                 if (method == "Fetch.failRequest") return (FailureOf(Text(p, "errorReason")), null);
-                if (method == "Fetch.fulfillRequest") return (null, Fulfilled(p));
             }
-            catch (TimeoutException) { } // unanswered: continued
+            catch (TimeoutException) { } // left unanswered: continued
             finally { paused.TryRemove(requestId, out _); }
         }
-        bool matched;
         lock (filters)
-            matched = filters.Exists(f => (f.Context == CoreWebView2WebResourceContext.All || f.Context == context)
-                && (f.Kinds & CoreWebView2WebResourceRequestSourceKinds.Document) != 0 && f.Url.IsMatch(url));
-        if (!matched) return (null, null);
-        var args = new CoreWebView2WebResourceRequestedEventArgs(new(url, "GET", headers), context,
-            CoreWebView2WebResourceRequestSourceKinds.Document);
+            if (!filters.Exists(f => (f.Context == CoreWebView2WebResourceContext.All || f.Context == context)
+                && f.Kinds.HasFlag(CoreWebView2WebResourceRequestSourceKinds.Document) && f.Match.IsMatch(url))) return (null, null);
+        var args = new CoreWebView2WebResourceRequestedEventArgs(new(url, headers), context);
         await On(ct, () => WebResourceRequested?.Invoke(this, args));
         await args.Deferrals.WhenDone().WaitAsync(ct);
-        return args.Response is { } r ? (null, Fetched.From(r.StatusCode, r.ReasonPhrase, r.Headers, r.Content ?? Stream.Null)) : (null, null);
-    }
-
-    bool FetchMatches(string url, string type)
-    {
-        lock (gate)
-            return fetchPatterns.Count == 0 || fetchPatterns.Exists(p =>
-                (p.Type is null || p.Type.Equals(type, StringComparison.OrdinalIgnoreCase)) && p.Url.IsMatch(url));
+        return (null, args.Response is { } r ? new Fetched(r.StatusCode, r.ReasonPhrase, r.Headers, r.Content ?? Stream.Null) : null);
     }
 
     static S FailureOf(string? reason) => reason switch
@@ -357,52 +299,33 @@ public class CoreWebView2
         _ => S.ConnectionAborted // Failed, ConnectionClosed, ConnectionAborted, AccessDenied, BlockedByClient, BlockedByResponse
     };
 
-    static Fetched Fulfilled(JsonElement p)
-    {
-        var headers = new List<KeyValuePair<string, string>>();
-        if (p.TryGetProperty("responseHeaders", out var list) && list.ValueKind == JsonValueKind.Array)
-            foreach (var h in list.EnumerateArray()) headers.Add(new(Text(h, "name") ?? "", Text(h, "value") ?? ""));
-        byte[] body = Text(p, "body") is { } b ? Convert.FromBase64String(b) : [];
-        int code = p.TryGetProperty("responseCode", out var c) && c.TryGetInt32(out int n) ? n : 200;
-        return Fetched.From(code, Text(p, "responsePhrase") ?? "", headers, new MemoryStream(body));
-    }
-
     static string? Text(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     static Regex Wildcard(string pattern) =>
         new("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-    public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext,
-        CoreWebView2WebResourceRequestSourceKinds requestSourceKinds)
+    public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext, CoreWebView2WebResourceRequestSourceKinds requestSourceKinds)
     {
         lock (filters) filters.Add((uri, Wildcard(uri), ResourceContext, requestSourceKinds));
     }
 
-    public void RemoveWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext,
-        CoreWebView2WebResourceRequestSourceKinds requestSourceKinds)
+    public void RemoveWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext, CoreWebView2WebResourceRequestSourceKinds requestSourceKinds)
     {
         lock (filters)
-        {
-            int i = filters.FindIndex(f => f.Pattern == uri && f.Context == ResourceContext && f.Kinds == requestSourceKinds);
-            if (i >= 0) filters.RemoveAt(i);
-        }
+            if (filters.FindIndex(f => f.Uri == uri && f.Context == ResourceContext && f.Kinds == requestSourceKinds) is >= 0 and var i) filters.RemoveAt(i);
     }
 
     // ----- DevTools protocol -----
 
     public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName)
     {
-        lock (receivers)
-            return receivers.TryGetValue(eventName, out var r) ? r : receivers[eventName] = new();
+        lock (receivers) return receivers.TryGetValue(eventName, out var r) ? r : receivers[eventName] = new();
     }
 
-    CoreWebView2DevToolsProtocolEventReceiver? Receiver(string eventName)
-    {
-        lock (receivers) return receivers.GetValueOrDefault(eventName);
-    }
+    CoreWebView2DevToolsProtocolEventReceiver? Receiver(string eventName) { lock (receivers) return receivers.GetValueOrDefault(eventName); }
 
-    /// <summary>Security.*, Fetch.* and user-agent/header overrides take effect; any other method is accepted and returns "{}".</summary>
+    /// <summary>Security.enable/disable and Fetch.* take effect; any method is accepted and returns "{}".</summary>
     public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
     {
         Live();
@@ -411,38 +334,18 @@ public class CoreWebView2
         catch (JsonException e) { throw new ArgumentException("The parameters are not valid JSON.", nameof(parametersAsJson), e); }
         switch (methodName)
         {
-            case "Security.enable": securityEnabled = true; break;
-            case "Security.disable": securityEnabled = false; break;
-            case "Fetch.enable":
-                var patterns = new List<(Regex, string?)>();
-                if (p.TryGetProperty("patterns", out var list) && list.ValueKind == JsonValueKind.Array)
-                    foreach (var pattern in list.EnumerateArray())
-                        if (Text(pattern, "requestStage") is null or "Request")
-                            patterns.Add((Wildcard(Text(pattern, "urlPattern") ?? "*"), Text(pattern, "resourceType")));
-                lock (gate)
-                {
-                    // Patterns given but all for the response stage: nothing pauses at the request stage.
-                    fetchPatterns = patterns.Count == 0 && list.ValueKind == JsonValueKind.Array && list.GetArrayLength() > 0
-                        ? [(new Regex("(?!)"), null)] : patterns;
-                    fetchEnabled = true;
-                }
+            case "Security.enable" or "Security.disable": securityEnabled = methodName == "Security.enable"; break;
+            case "Fetch.enable": // {"patterns":[{"urlPattern":"*","resourceType":"Image"}...]} or {} for every request
+                fetchPatterns = p.TryGetProperty("patterns", out var list) && list.ValueKind == JsonValueKind.Array && list.GetArrayLength() > 0
+                    ? [.. list.EnumerateArray().Select(x => (Wildcard(Text(x, "urlPattern") ?? "*"), Text(x, "resourceType")))] : [(Wildcard("*"), null)];
+                fetchEnabled = true;
                 break;
             case "Fetch.disable":
                 fetchEnabled = false;
                 foreach (var id in paused.Keys) Answer(id, "Fetch.continueRequest", p);
                 break;
-            case "Fetch.continueRequest" or "Fetch.failRequest" or "Fetch.fulfillRequest" or "Fetch.continueWithAuth":
+            case "Fetch.continueRequest" or "Fetch.failRequest" or "Fetch.fulfillRequest" or "Fetch.continueWithAuth": // all but fail: continued
                 if (Text(p, "requestId") is { } requestId) Answer(requestId, methodName, p);
-                break;
-            case "Emulation.setUserAgentOverride" or "Network.setUserAgentOverride":
-                userAgentOverride = Text(p, "userAgent") is { Length: > 0 } agent ? agent : null;
-                languageOverride = Text(p, "acceptLanguage") is { Length: > 0 } language ? language : null;
-                break;
-            case "Network.setExtraHTTPHeaders":
-                var extra = new Dictionary<string, string>();
-                if (p.TryGetProperty("headers", out var given) && given.ValueKind == JsonValueKind.Object)
-                    foreach (var h in given.EnumerateObject()) extra[h.Name] = h.Value.ToString();
-                extraHeaders = extra;
                 break;
         }
         return Task.FromResult("{}");
@@ -453,7 +356,7 @@ public class CoreWebView2
         if (paused.TryRemove(requestId, out var answer)) answer.TrySetResult((method, p));
     }
 
-    /// <summary>Raises Security.visibleSecurityStateChanged (after Security.enable), computed from the scheme and the TLS connection.</summary>
+    /// <summary>After Security.enable: Security.visibleSecurityStateChanged from the scheme and the server's TLS connection.</summary>
     async Task SecurityAsync(string url, bool loaded, CancellationToken ct)
     {
         if (!securityEnabled || Receiver("Security.visibleSecurityStateChanged") is not { } receiver) return;
@@ -464,51 +367,38 @@ public class CoreWebView2
             ["securityStateIssueIds"] = Array.Empty<string>(),
         };
         if (loaded && uri.Scheme == "https" && Profile.Tls.TryGetValue(uri.Host, out var tls))
-            state["certificateSecurityState"] = new
-            {
-                protocol = tls.Protocol, issuer = tls.Issuer, subjectName = tls.Subject,
-                validFrom = tls.ValidFrom, validTo = tls.ValidTo, certificate = Array.Empty<string>()
-            };
+            state["certificateSecurityState"] = new { protocol = tls.Protocol, issuer = tls.Issuer, subjectName = tls.Subject, validFrom = tls.ValidFrom, validTo = tls.ValidTo };
         string json = JsonSerializer.Serialize(new { visibleSecurityState = state });
         await On(ct, () => receiver.Raise(json));
     }
 
-    // ----- everything else -----
+    // ----- the rest -----
 
-    /// <summary>The document's icon link, else /favicon.ico for http(s), fetched and given as PNG; null if there is none.</summary>
+    /// <summary>The bytes of the document's icon link, else of /favicon.ico for http(s), as served (not converted); null if none.</summary>
     public async Task<Stream?> GetFaviconAsync(CoreWebView2FaviconImageFormat format)
     {
         Live();
-        Page current = page;
-        string? icon = current.Icon ?? (current.Body is not null && Net.IsHttp(current.Url) ? new Uri(new Uri(current.Url), "/favicon.ico").AbsoluteUri : null);
+        Page shown = page;
+        string? icon = shown.Icon ?? (shown.Body is not null && Net.IsHttp(shown.Url) ? new Uri(new Uri(shown.Url), "/favicon.ico").AbsoluteUri : null);
         if (icon is null) return null;
         try
         {
-            using var f = await Net.FetchAsync(Profile, icon, RequestHeaders(icon, current.Url, false), 0, life.Token).ConfigureAwait(false);
-            if (f.Status != 200) return null;
+            var f = await Net.FetchAsync(Profile, icon, RequestHeaders(icon, shown.Url, false), 0, life.Token).ConfigureAwait(false);
+            if (f.Status != 200) { f.Body.Dispose(); return null; }
             byte[] bytes = await Net.ReadAllAsync(f.Body, life.Token).ConfigureAwait(false);
-            return bytes.Length == 0 ? null : new MemoryStream(Net.ToPng(bytes));
+            return bytes.Length == 0 ? null : new MemoryStream(bytes);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or UnauthorizedAccessException)
-        {
-            return null;
-        }
+        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or UnauthorizedAccessException) { return null; }
     }
 
-    /// <summary>There is no script engine: every script yields no value.</summary>
+    /// <summary>No script engine: every script yields no value.</summary>
     public Task<string> ExecuteScriptAsync(string javaScript) { Live(); return Task.FromResult("null"); }
-
-    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-    {
-        Live();
-        return Task.FromResult(Interlocked.Increment(ref scriptIds).ToString());
-    }
+    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) { Live(); return Task.FromResult(Interlocked.Increment(ref scriptIds).ToString()); }
 
     public Task<bool> TrySuspendAsync()
     {
         Live();
-        if (controller.IsVisible)
-            throw new COMException("The WebView must be hidden before it is suspended.", unchecked((int)0x8007139F));
+        if (controller.IsVisible) throw new COMException("The WebView must be hidden before it is suspended.", unchecked((int)0x8007139F));
         IsSuspended = true;
         return Task.FromResult(true);
     }
@@ -526,11 +416,9 @@ public class CoreWebView2Find
 {
     readonly CoreWebView2 core;
     internal CoreWebView2Find(CoreWebView2 core) => this.core = core;
-
     public int ActiveMatchIndex { get; private set; } = -1;
     public int MatchCount { get; private set; }
-    public event EventHandler<object>? ActiveMatchIndexChanged;
-    public event EventHandler<object>? MatchCountChanged;
+    public event EventHandler<object>? ActiveMatchIndexChanged, MatchCountChanged;
 
     public async Task StartAsync(CoreWebView2FindOptions options)
     {
@@ -546,8 +434,7 @@ public class CoreWebView2Find
     internal void Set(int count, int index)
     {
         bool countChanged = count != MatchCount, indexChanged = index != ActiveMatchIndex;
-        MatchCount = count;
-        ActiveMatchIndex = index;
+        (MatchCount, ActiveMatchIndex) = (count, index);
         if (countChanged) MatchCountChanged?.Invoke(this, null!);
         if (indexChanged) ActiveMatchIndexChanged?.Invoke(this, null!);
     }

@@ -42,8 +42,7 @@ public class CoreWebView2DownloadOperation
     public CoreWebView2DownloadState State { get; private set; } = State.InProgress;
     public CoreWebView2DownloadInterruptReason InterruptReason { get; private set; }
     public bool CanResume { get; private set; }
-    public event EventHandler<object>? BytesReceivedChanged;
-    public event EventHandler<object>? StateChanged;
+    public event EventHandler<object>? BytesReceivedChanged, StateChanged;
 
     string Partial => ResultFilePath + ".crdownload";
 
@@ -61,16 +60,13 @@ public class CoreWebView2DownloadOperation
 
     internal void Refuse()
     {
-        lock (gate) { first?.Dispose(); first = null; State = State.Interrupted; InterruptReason = Reason.UserCanceled; }
+        lock (gate) { first?.Body.Dispose(); first = null; State = State.Interrupted; InterruptReason = Reason.UserCanceled; }
     }
 
-    void Start()
+    void Start() // writing resumes after the previous pump has stopped
     {
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(life);
-        run = cts;
-        Fetched? response = first;
+        var (cts, response, previous) = (run = CancellationTokenSource.CreateLinkedTokenSource(life), first, pump);
         first = null;
-        Task previous = pump;
         pump = Task.Run(async () => { await previous; await PumpAsync(response, cts.Token); });
     }
 
@@ -109,17 +105,11 @@ public class CoreWebView2DownloadOperation
         }
         catch (Exception) when (token.IsCancellationRequested) { }
         catch (UnauthorizedAccessException) { Interrupt(Reason.FileAccessDenied, false); }
-        catch (IOException e) when (e.HResult == unchecked((int)0x80070070) || e.Message.Contains("space", StringComparison.OrdinalIgnoreCase))
-        { Interrupt(Reason.FileNoSpace, false); }
         catch (Exception) { Interrupt(Reason.NetworkFailed, true); }
-        finally { response?.Dispose(); }
+        finally { response?.Body.Dispose(); }
     }
 
-    void Raise(bool state) => ui.Post(() =>
-    {
-        if (state) StateChanged?.Invoke(this, null!);
-        else BytesReceivedChanged?.Invoke(this, null!);
-    });
+    void Raise(bool state) => ui.Post(() => (state ? StateChanged : BytesReceivedChanged)?.Invoke(this, null!));
 
     void Interrupt(CoreWebView2DownloadInterruptReason reason, bool canResume)
     {

@@ -1,6 +1,5 @@
 // Stand-in for the Microsoft Edge WebView2 runtime off Windows; it renders nothing.
-// This file: fetching over HTTP(S) and file:, mapping failures to WebErrorStatus, reading HTML, favicons to PNG.
-using System.IO.Compression;
+// This file: fetching over HTTP(S) and file:, failures as WebErrorStatus, and reading what a document says.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
@@ -11,27 +10,18 @@ using S = Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus;
 namespace Microsoft.Web.WebView2.Core;
 
 /// <summary>A response whose body has not been read yet.</summary>
-internal sealed class Fetched : IDisposable
+internal sealed class Fetched(int status, string reason, IEnumerable<KeyValuePair<string, string>> headers, Stream body, long? length = null)
 {
-    public int Status = 200;
-    public string Reason = "OK";
-    public readonly CoreWebView2HttpResponseHeaders Headers = new();
-    public Stream Body = Stream.Null;
-    public long? Length;
-    public HttpResponseMessage? Owner;
-    public bool Cacheable;
+    public readonly int Status = status;
+    public readonly string Reason = reason;
+    public readonly CoreWebView2HttpResponseHeaders Headers = new(headers);
+    public readonly Stream Body = body;
+    public readonly long? Length = length;
+    public bool FromNetwork;
     public string? Header(string name) => Headers.GetHeader(name);
-    public void Dispose() { Body.Dispose(); Owner?.Dispose(); }
-
-    public static Fetched From(int status, string reason, IEnumerable<KeyValuePair<string, string>> headers, Stream body)
-    {
-        var f = new Fetched { Status = status, Reason = reason, Body = body };
-        foreach (var h in headers) f.Headers.Store.Add(h.Key, h.Value);
-        return f;
-    }
 }
 
-/// <summary>A loaded document as this stand-in understands it.</summary>
+/// <summary>A loaded document: title, visible text, icon link and the sub-resources it names.</summary>
 internal sealed record Page(string Url, int Status, byte[]? Body, string Title, string Text, string? Icon,
     List<(string Url, CoreWebView2WebResourceContext Context, string Type)> Resources)
 {
@@ -40,238 +30,134 @@ internal sealed record Page(string Url, int Status, byte[]? Body, string Title, 
 
 internal static class Net
 {
-    const RegexOptions Html = RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled;
-    static readonly Regex TitleTag = new(@"<title\b[^>]*>(.*?)</title\s*>", Html);
-    static readonly Regex Tokens = new(@"<!--.*?-->|<(script|style)\b([^>]*)>.*?</\1\s*>|<(img|iframe|link|base)\b([^>]*)>", Html);
-    static readonly Regex Attributes = new(@"([^\s=/>""']+)(?:\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+)))?", RegexOptions.Compiled);
-    static readonly Regex Hidden = new(@"<!--.*?-->|<(script|style|title|noscript|template|head)\b[^>]*>.*?</\1\s*>", Html);
-    static readonly Regex InlineTag = new(@"</?(?:a|abbr|b|bdi|bdo|cite|code|data|del|dfn|em|font|i|ins|kbd|mark|q|s|samp|small|span|strong|sub|sup|time|u|var|wbr)\b[^>]*>", Html);
-    static readonly Regex AnyTag = new(@"<[^>]*>", RegexOptions.Compiled);
+    const RegexOptions Markup = RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled;
+    static readonly Regex Title = new(@"<title\b[^>]*>(.*?)</title\s*>", Markup);
+    static readonly Regex Tags = new(@"<!--.*?-->|<(script|style)\b([^>]*)>.*?</\1\s*>|<(img|iframe|link|base)\b([^>]*)>", Markup);
+    static readonly Regex Attribute = new(@"([^\s=/>""']+)(?:\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+)))?", RegexOptions.Compiled);
+    static readonly Regex Hidden = new(@"<!--.*?-->|<(script|style|title|noscript|template|head)\b[^>]*>.*?</\1\s*>", Markup);
+    static readonly Regex Inline = new(@"</?(?:a|abbr|b|bdi|bdo|cite|code|data|del|dfn|em|font|i|ins|kbd|mark|q|s|samp|small|span|strong|sub|sup|time|u|var|wbr)\b[^>]*>", Markup);
     static readonly Regex Space = new(@"\s+", RegexOptions.Compiled);
 
-    public static bool IsHttp(string url) => url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+    public static bool IsHttp(string url) => Regex.IsMatch(url, "^https?://", RegexOptions.IgnoreCase);
+    public static bool IsFile(string url) => url.StartsWith("file:", StringComparison.OrdinalIgnoreCase);
     public static string WithoutFragment(string url) => url.Split('#')[0];
     public static string MediaType(string? contentType) => (contentType ?? "").Split(';')[0].Trim().ToLowerInvariant();
 
-    /// <summary>GET over the profile's client (no automatic redirects) or from the file system; offset asks for a range.</summary>
-    public static async Task<Fetched> FetchAsync(CoreWebView2Profile profile, string url, CoreWebView2HttpRequestHeaders? headers, long offset, CancellationToken ct)
+    /// <summary>GET with the profile's client and cookies (redirects are the caller's), or a file; offset asks for a range.</summary>
+    public static async Task<Fetched> FetchAsync(CoreWebView2Profile profile, string url, CoreWebView2HttpRequestHeaders headers, long offset, CancellationToken ct)
     {
         var uri = new Uri(url);
-        if (uri.IsFile) return OpenFile(uri.LocalPath, offset);
+        if (uri.IsFile)
+        {
+            var file = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, true);
+            file.Seek(Math.Min(offset, file.Length), SeekOrigin.Begin);
+            string type = Path.GetExtension(uri.LocalPath).ToLowerInvariant() switch
+            {
+                ".html" or ".htm" => "text/html", ".xhtml" => "application/xhtml+xml", ".txt" => "text/plain", _ => "application/octet-stream"
+            };
+            return new(offset > 0 ? 206 : 200, "OK", [new("Content-Type", type)], file, file.Length - file.Position);
+        }
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-        foreach (var h in (IEnumerable<KeyValuePair<string, string>>?)headers ?? []) request.Headers.TryAddWithoutValidation(h.Key, h.Value);
+        foreach (var h in headers) request.Headers.TryAddWithoutValidation(h.Key, h.Value);
         if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
         var response = await profile.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-        var f = new Fetched { Status = (int)response.StatusCode, Reason = response.ReasonPhrase ?? "", Owner = response, Cacheable = true };
-        foreach (var h in response.Headers.Concat(response.Content.Headers))
-            if (h.Key.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase)) foreach (string v in h.Value) f.Headers.Store.Add(h.Key, v);
-            else f.Headers.Store.Add(h.Key, string.Join(", ", h.Value));
-        f.Length = response.Content.Headers.ContentLength;
-        f.Body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        if (f.Headers.Contains("Set-Cookie")) profile.SaveCookies();
-        return f;
-    }
-
-    static Fetched OpenFile(string path, long offset)
-    {
-        if (Directory.Exists(path))
-        {
-            var list = new StringBuilder($"<!DOCTYPE html><title>Index of {WebUtility.HtmlEncode(path)}</title><h1>Index of {WebUtility.HtmlEncode(path)}</h1><ul>");
-            foreach (string entry in Directory.EnumerateFileSystemEntries(path).Order())
-                list.Append($"<li><a href=\"{Uri.EscapeDataString(Path.GetFileName(entry))}{(Directory.Exists(entry) ? "/" : "")}\">{WebUtility.HtmlEncode(Path.GetFileName(entry))}</a>");
-            byte[] html = Encoding.UTF8.GetBytes(list.Append("</ul>").ToString());
-            return Fetched.From(200, "OK", [new("Content-Type", "text/html; charset=utf-8")], new MemoryStream(html));
-        }
-        var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, true);
-        if (offset > 0) file.Seek(Math.Min(offset, file.Length), SeekOrigin.Begin);
-        string type = Path.GetExtension(path).ToLowerInvariant() switch
-        {
-            ".html" or ".htm" or ".shtml" => "text/html",
-            ".xhtml" or ".xht" => "application/xhtml+xml",
-            ".txt" or ".text" or ".log" => "text/plain",
-            _ => "application/octet-stream"
-        };
-        var f = Fetched.From(offset > 0 ? 206 : 200, offset > 0 ? "Partial Content" : "OK", [new("Content-Type", type)], file);
-        f.Length = file.Length - file.Position;
-        f.Headers.Store.Add("Content-Length", f.Length.ToString()!);
-        return f;
+        var received = response.Headers.Concat(response.Content.Headers).SelectMany(h => h.Key.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase)
+            ? h.Value.Select(v => KeyValuePair.Create(h.Key, v)) : [KeyValuePair.Create(h.Key, string.Join(", ", h.Value))]);
+        return new((int)response.StatusCode, response.ReasonPhrase ?? "", received,
+            await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false), response.Content.Headers.ContentLength) { FromNetwork = true };
     }
 
     public static async Task<byte[]> ReadAllAsync(Stream body, CancellationToken ct)
     {
         using var buffer = new MemoryStream();
-        await body.CopyToAsync(buffer, ct).ConfigureAwait(false);
+        await using (body) await body.CopyToAsync(buffer, ct).ConfigureAwait(false);
         return buffer.ToArray();
     }
 
-    /// <summary>The WebErrorStatus the runtime reports for a failed load.</summary>
+    /// <summary>The WebErrorStatus the runtime reports for a load that failed with this exception.</summary>
     public static S ErrorOf(Exception e, CoreWebView2Profile profile, string url)
     {
-        if (e is HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError })
-            return profile.Tls.TryGetValue(new Uri(url).Host, out var tls) && tls.Error is { } certificate ? certificate : S.ConnectionAborted;
-        if (e is HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError }) return S.HostNameNotResolved;
-        for (Exception? inner = e; inner is not null; inner = inner.InnerException)
-            if (inner is SocketException socket)
-                return socket.SocketErrorCode switch
-                {
-                    SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoData => S.HostNameNotResolved,
-                    SocketError.ConnectionReset => S.ConnectionReset,
-                    SocketError.ConnectionAborted or SocketError.Shutdown => S.ConnectionAborted,
-                    SocketError.TimedOut => S.Timeout,
-                    SocketError.NetworkUnreachable or SocketError.HostUnreachable or SocketError.NetworkDown => S.ServerUnreachable,
-                    _ => S.CannotConnect
-                };
-        return e switch
+        var socket = e.InnerException as SocketException ?? e.InnerException?.InnerException as SocketException;
+        return (e as HttpRequestException)?.HttpRequestError switch
         {
-            HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.ProxyTunnelError } => S.CannotConnect,
-            HttpRequestException { HttpRequestError: HttpRequestError.HttpProtocolError or HttpRequestError.InvalidResponse } => S.ErrorHttpInvalidServerResponse,
-            HttpRequestException { HttpRequestError: HttpRequestError.ResponseEnded } => S.ConnectionAborted,
-            TaskCanceledException or TimeoutException => S.Timeout,
-            IOException and not (FileNotFoundException or DirectoryNotFoundException) => S.ConnectionAborted,
-            _ => S.Unknown
+            HttpRequestError.NameResolutionError => S.HostNameNotResolved,
+            HttpRequestError.SecureConnectionError => profile.Tls.TryGetValue(new Uri(url).Host, out var tls) && tls.Error is { } bad ? bad : S.ConnectionAborted,
+            HttpRequestError.HttpProtocolError or HttpRequestError.InvalidResponse => S.ErrorHttpInvalidServerResponse,
+            _ when socket is not null => socket.SocketErrorCode switch
+            {
+                SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoData => S.HostNameNotResolved,
+                SocketError.ConnectionReset => S.ConnectionReset,
+                SocketError.ConnectionAborted or SocketError.Shutdown => S.ConnectionAborted,
+                SocketError.TimedOut => S.Timeout,
+                SocketError.NetworkUnreachable or SocketError.HostUnreachable or SocketError.NetworkDown => S.ServerUnreachable,
+                _ => S.CannotConnect
+            },
+            HttpRequestError.ConnectionError or HttpRequestError.ProxyTunnelError => S.CannotConnect,
+            _ => e is TaskCanceledException or TimeoutException ? S.Timeout
+                : e is HttpRequestException or IOException and not (FileNotFoundException or DirectoryNotFoundException) ? S.ConnectionAborted : S.Unknown
         };
     }
 
-    /// <summary>Reads a document: title, visible text, icon link and the sub-resources it names.</summary>
     public static Page Parse(string url, int status, byte[] body, string? contentType)
     {
-        string text = Decode(body, contentType);
+        // The charset of Content-Type, else UTF-8 (a byte-order mark wins).
+        Encoding encoding = Encoding.UTF8;
+        try { if (Regex.Match(contentType ?? "", @"charset=""?([\w.:-]+)", RegexOptions.IgnoreCase) is { Success: true } m) encoding = Encoding.GetEncoding(m.Groups[1].Value); }
+        catch (ArgumentException) { encoding = Encoding.Latin1; }
+        string text = new StreamReader(new MemoryStream(body), encoding, true).ReadToEnd();
         if (MediaType(contentType) == "text/plain") return new(url, status, body, "", Space.Replace(text, " ").Trim(), null, []);
-        var title = TitleTag.Match(text);
         var baseUri = new Uri(url);
         string? icon = null;
         var resources = new List<(string, CoreWebView2WebResourceContext, string)>();
-        foreach (Match token in Tokens.Matches(text))
+        foreach (Match tag in Tags.Matches(text))
         {
-            string tag = (token.Groups[1].Success ? token.Groups[1].Value : token.Groups[3].Value).ToLowerInvariant();
+            bool script = tag.Groups[1].Success;
             var attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (Match a in Attributes.Matches(token.Groups[1].Success ? token.Groups[2].Value : token.Groups[4].Value))
+            foreach (Match a in Attribute.Matches(tag.Groups[script ? 2 : 4].Value))
                 attributes.TryAdd(a.Groups[1].Value, WebUtility.HtmlDecode(a.Groups[2].Value + a.Groups[3].Value + a.Groups[4].Value).Trim());
-            string rel = attributes.GetValueOrDefault("rel", "").ToLowerInvariant();
-            string? Resolve(string name) =>
-                attributes.TryGetValue(name, out var v) && v.Length > 0 && Uri.TryCreate(baseUri, v, out var u)
+            string[] rel = attributes.GetValueOrDefault("rel", "").ToLowerInvariant().Split(' ');
+            string? Resolve(string name) => attributes.TryGetValue(name, out var v) && v.Length > 0 && Uri.TryCreate(baseUri, v, out var u)
                 && u.Scheme is "http" or "https" or "file" ? u.AbsoluteUri : null;
-            switch (tag)
+            switch (tag.Groups[script ? 1 : 3].Value.ToLowerInvariant())
             {
-                case "base" when Resolve("href") is { } b: baseUri = new Uri(b); break;
+                case "base" when Resolve("href") is { } href: baseUri = new Uri(href); break;
                 case "img" when Resolve("src") is { } src: resources.Add((src, CoreWebView2WebResourceContext.Image, "Image")); break;
                 case "script" when Resolve("src") is { } src: resources.Add((src, CoreWebView2WebResourceContext.Script, "Script")); break;
                 case "iframe" when Resolve("src") is { } src: resources.Add((src, CoreWebView2WebResourceContext.Document, "Document")); break;
-                case "link" when rel.Split(' ').Contains("stylesheet") && Resolve("href") is { } href:
-                    resources.Add((href, CoreWebView2WebResourceContext.Stylesheet, "Stylesheet")); break;
-                case "link" when rel.Split(' ').Contains("icon") && icon is null: icon = Resolve("href"); break;
+                case "link" when rel.Contains("stylesheet") && Resolve("href") is { } href: resources.Add((href, CoreWebView2WebResourceContext.Stylesheet, "Stylesheet")); break;
+                case "link" when rel.Contains("icon"): icon ??= Resolve("href"); break;
             }
         }
-        string visible = Hidden.Replace(text, " ");
-        visible = AnyTag.Replace(InlineTag.Replace(visible, ""), " ");
-        visible = Space.Replace(WebUtility.HtmlDecode(visible).Replace('\u00A0', ' '), " ").Trim();
-        string pageTitle = title.Success ? Space.Replace(WebUtility.HtmlDecode(title.Groups[1].Value), " ").Trim() : "";
-        return new(url, status, body, pageTitle, visible, icon, resources);
+        string Clean(string html) => Space.Replace(WebUtility.HtmlDecode(html).Replace('\u00A0', ' '), " ").Trim();
+        var title = Title.Match(text);
+        string visible = Regex.Replace(Inline.Replace(Hidden.Replace(text, " "), ""), "<[^>]*>", " ");
+        return new(url, status, body, title.Success ? Clean(title.Groups[1].Value) : "", Clean(visible), icon, resources);
     }
 
-    static string Decode(byte[] body, string? contentType)
-    {
-        string? charset = Regex.Match(contentType ?? "", @"charset\s*=\s*[""']?([\w.:-]+)", RegexOptions.IgnoreCase).Groups[1].Value;
-        if (charset.Length == 0)
-            charset = Regex.Match(Encoding.ASCII.GetString(body, 0, Math.Min(body.Length, 2048)),
-                @"<meta[^>]+charset\s*=\s*[""']?([\w.:-]+)", RegexOptions.IgnoreCase).Groups[1].Value;
-        Encoding encoding;
-        try { encoding = charset.Length > 0 ? Encoding.GetEncoding(charset) : Encoding.UTF8; }
-        catch (ArgumentException) { encoding = charset.Contains("1252") || charset.Contains("8859") ? Encoding.Latin1 : Encoding.UTF8; }
-        using var reader = new StreamReader(new MemoryStream(body), encoding, true);
-        return reader.ReadToEnd();
-    }
-
-    /// <summary>Counts the term in visible text as find-in-page would.</summary>
+    /// <summary>Matches of the find term in the visible text, as find in page counts them.</summary>
     public static int Count(string text, CoreWebView2FindOptions options)
     {
         string term = Space.Replace(options.FindTerm ?? "", " ");
-        if (term.Trim().Length == 0) return 0;
         var comparison = options.IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         bool Edge(int i) => i < 0 || i >= text.Length || !char.IsLetterOrDigit(text[i]);
         int count = 0;
-        for (int i = text.IndexOf(term, comparison); i >= 0; i = text.IndexOf(term, i, comparison))
+        for (int i = term.Trim().Length == 0 ? -1 : text.IndexOf(term, comparison); i >= 0; i = text.IndexOf(term, i, comparison))
             if (!options.ShouldMatchWord || Edge(i - 1) && Edge(i + term.Length)) { count++; i += term.Length; }
             else i++;
         return count;
     }
 
-    /// <summary>A file name for a download: Content-Disposition, else the URL's last segment; unique in its folder.</summary>
+    /// <summary>Where a download goes by default: the folder plus the Content-Disposition name, else the URL's; made unique.</summary>
     public static string DownloadPath(string folder, Fetched response, string url)
     {
         string? name = null;
-        try
-        {
-            var disposition = ContentDispositionHeaderValue.Parse(response.Header("Content-Disposition") ?? "");
-            name = (disposition.FileNameStar ?? disposition.FileName)?.Trim('"');
-        }
+        try { var d = ContentDispositionHeaderValue.Parse(response.Header("Content-Disposition") ?? ""); name = (d.FileNameStar ?? d.FileName)?.Trim('"'); }
         catch (FormatException) { }
-        if (string.IsNullOrWhiteSpace(name)) name = Uri.UnescapeDataString(new Uri(url).Segments[^1]);
-        name = string.Concat(Path.GetFileName(name.Replace('\\', '/')).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-        if (name.Length == 0 || name is "." or "..") name = "download";
+        name = string.Concat(Path.GetFileName((name ?? Uri.UnescapeDataString(new Uri(url).Segments[^1])).Replace('\\', '/'))
+            .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim(' ', '.');
+        if (name.Length == 0) name = "download";
         string path = Path.Combine(folder, name);
-        for (int n = 1; File.Exists(path); n++)
-            path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}");
+        for (int n = 1; File.Exists(path); n++) path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}");
         return path;
-    }
-
-    /// <summary>Favicon bytes as PNG: PNG as is, an ICO's best PNG or 32/24-bit bitmap image re-encoded; anything else unchanged.</summary>
-    public static byte[] ToPng(byte[] data)
-    {
-        if (data.Length < 22 || data[0] != 0 || data[1] != 0 || data[2] != 1 || data[3] != 0) return data;
-        int best = -1, bestSize = 0;
-        for (int i = 0; i < BitConverter.ToUInt16(data, 4) && 6 + 16 * i + 16 <= data.Length; i++)
-        {
-            int size = data[6 + 16 * i] == 0 ? 256 : data[6 + 16 * i];
-            if (size > bestSize) { best = i; bestSize = size; }
-        }
-        if (best < 0) return data;
-        int length = BitConverter.ToInt32(data, 6 + 16 * best + 8), offset = BitConverter.ToInt32(data, 6 + 16 * best + 12);
-        if (offset < 0 || length < 40 || offset + length > data.Length) return data;
-        var image = data.AsSpan(offset, length);
-        if (image[0] == 0x89 && image[1] == (byte)'P') return image.ToArray();
-        int width = BitConverter.ToInt32(image[4..]), height = BitConverter.ToInt32(image[8..]) / 2, bits = BitConverter.ToUInt16(image[14..]);
-        int headerSize = BitConverter.ToInt32(image), stride = (width * bits / 8 + 3) & ~3;
-        if (bits is not (32 or 24) || width <= 0 || height <= 0 || headerSize + stride * height > length) return data;
-        var rgba = new byte[height * (1 + width * 4)];
-        for (int y = 0; y < height; y++)
-        {
-            var row = image.Slice(headerSize + stride * (height - 1 - y), stride);
-            for (int x = 0; x < width; x++)
-            {
-                int o = y * (1 + width * 4) + 1 + x * 4, p = x * bits / 8;
-                rgba[o] = row[p + 2]; rgba[o + 1] = row[p + 1]; rgba[o + 2] = row[p]; rgba[o + 3] = bits == 32 ? row[p + 3] : (byte)255;
-            }
-        }
-        using var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        var header = new byte[13];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8; header[9] = 6; // 8-bit RGBA
-        Chunk(png, "IHDR", header);
-        using (var packed = new MemoryStream())
-        {
-            using (var z = new ZLibStream(packed, CompressionLevel.Optimal, true)) z.Write(rgba);
-            Chunk(png, "IDAT", packed.ToArray());
-        }
-        Chunk(png, "IEND", []);
-        return png.ToArray();
-    }
-
-    static void Chunk(Stream png, string type, byte[] content)
-    {
-        var block = new byte[content.Length + 12];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(block, content.Length);
-        Encoding.ASCII.GetBytes(type, block.AsSpan(4));
-        content.CopyTo(block, 8);
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in block.AsSpan(4, content.Length + 4))
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
-        }
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(block.AsSpan(content.Length + 8), ~crc);
-        png.Write(block);
     }
 }

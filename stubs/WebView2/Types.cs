@@ -6,18 +6,11 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2EnvironmentOptions
 {
+    /// <summary>Only the language is used (Accept-Language); browser arguments, such as a proxy, have no effect here.</summary>
     public CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null, string? language = null,
         string? targetCompatibleBrowserVersion = null, bool allowSingleSignOnUsingOSPrimaryAccount = false)
-    {
-        AdditionalBrowserArguments = additionalBrowserArguments;
-        Language = language;
-        TargetCompatibleBrowserVersion = targetCompatibleBrowserVersion;
-        AllowSingleSignOnUsingOSPrimaryAccount = allowSingleSignOnUsingOSPrimaryAccount;
-    }
-    internal string? AdditionalBrowserArguments { get; }
+        => Language = language;
     internal string? Language { get; }
-    internal string? TargetCompatibleBrowserVersion { get; }
-    internal bool AllowSingleSignOnUsingOSPrimaryAccount { get; }
     public bool AreBrowserExtensionsEnabled { get; set; }
     public bool ExclusiveUserDataFolderAccess { get; set; }
     public bool EnableTrackingPrevention { get; set; } = true;
@@ -42,12 +35,12 @@ public class CoreWebView2Settings
     public string UserAgent { get; set; }
 }
 
-/// <summary>Counts the deferrals taken on one event; done once the raise and every deferral have completed.</summary>
+/// <summary>The deferrals taken on one event: done once the raise and every deferral have completed.</summary>
 internal sealed class Deferrals
 {
     int pending = 1;
     readonly TaskCompletionSource done = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    public CoreWebView2Deferral Take() { Interlocked.Increment(ref pending); return new CoreWebView2Deferral(this); }
+    public CoreWebView2Deferral Take() { Interlocked.Increment(ref pending); return new(this); }
     public void Release() { if (Interlocked.Decrement(ref pending) == 0) done.TrySetResult(); }
     public Task WhenDone() { Release(); return done.Task; }
 }
@@ -58,6 +51,43 @@ public class CoreWebView2Deferral : IDisposable
     internal CoreWebView2Deferral(Deferrals owner) => this.owner = owner;
     public void Complete() => Interlocked.Exchange(ref owner, null)?.Release();
     public void Dispose() => Complete();
+}
+
+/// <summary>Ordered header pairs; names compare case-insensitively, repeated names join with ", ".</summary>
+internal sealed class HeaderStore
+{
+    readonly List<KeyValuePair<string, string>> items = [];
+    public void Add(string name, string value) { lock (items) items.Add(new(name, value)); }
+    public void Set(string name, string value) { lock (items) { items.RemoveAll(h => Same(h.Key, name)); items.Add(new(name, value)); } }
+    public bool Contains(string name) { lock (items) return items.Exists(h => Same(h.Key, name)); }
+    public string? Get(string name)
+    {
+        lock (items) return items.Exists(h => Same(h.Key, name)) ? string.Join(", ", items.Where(h => Same(h.Key, name)).Select(h => h.Value)) : null;
+    }
+    public CoreWebView2HttpHeadersCollectionIterator Iterate() { lock (items) return new(items); }
+    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+}
+
+public class CoreWebView2HttpRequestHeaders : IEnumerable<KeyValuePair<string, string>>
+{
+    internal readonly HeaderStore Store = new();
+    internal CoreWebView2HttpRequestHeaders() { }
+    public bool Contains(string name) => Store.Contains(name);
+    public string? GetHeader(string name) => Store.Get(name);
+    public CoreWebView2HttpHeadersCollectionIterator GetEnumerator() => Store.Iterate();
+    IEnumerator<KeyValuePair<string, string>> IEnumerable<KeyValuePair<string, string>>.GetEnumerator() => GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public class CoreWebView2HttpResponseHeaders : IEnumerable<KeyValuePair<string, string>>
+{
+    internal readonly HeaderStore Store = new();
+    internal CoreWebView2HttpResponseHeaders(IEnumerable<KeyValuePair<string, string>>? items = null) { foreach (var h in items ?? []) Store.Add(h.Key, h.Value); }
+    public bool Contains(string name) => Store.Contains(name);
+    public string? GetHeader(string name) => Store.Get(name);
+    public CoreWebView2HttpHeadersCollectionIterator GetEnumerator() => Store.Iterate();
+    IEnumerator<KeyValuePair<string, string>> IEnumerable<KeyValuePair<string, string>>.GetEnumerator() => GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class CoreWebView2HttpHeadersCollectionIterator : IEnumerator<KeyValuePair<string, string>>
@@ -73,62 +103,11 @@ public class CoreWebView2HttpHeadersCollectionIterator : IEnumerator<KeyValuePai
     public void Dispose() { }
 }
 
-/// <summary>Ordered name/value pairs behind both header collections; names compare case-insensitively.</summary>
-internal sealed class HeaderStore
-{
-    readonly List<KeyValuePair<string, string>> items = [];
-    public void Add(string name, string value) { lock (items) items.Add(new(name, value)); }
-    public void Remove(string name) { lock (items) items.RemoveAll(h => Same(h.Key, name)); }
-    public bool Contains(string name) { lock (items) return items.Exists(h => Same(h.Key, name)); }
-    public string? Get(string name)
-    {
-        lock (items)
-        {
-            var values = items.Where(h => Same(h.Key, name)).Select(h => h.Value).ToList();
-            return values.Count == 0 ? null : string.Join(", ", values);
-        }
-    }
-    public CoreWebView2HttpHeadersCollectionIterator Iterate() { lock (items) return new(items); }
-    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-    public void Parse(string? raw)
-    {
-        foreach (string line in (raw ?? "").Split('\n'))
-        {
-            int colon = line.IndexOf(':');
-            if (colon > 0) Add(line[..colon].Trim(), line[(colon + 1)..].Trim());
-        }
-    }
-}
-
-public class CoreWebView2HttpRequestHeaders : IEnumerable<KeyValuePair<string, string>>
-{
-    internal readonly HeaderStore Store = new();
-    internal CoreWebView2HttpRequestHeaders() { }
-    public string? GetHeader(string name) => Store.Get(name);
-    public bool Contains(string name) => Store.Contains(name);
-    internal void SetHeader(string name, string value) { Store.Remove(name); Store.Add(name, value); }
-    public CoreWebView2HttpHeadersCollectionIterator GetEnumerator() => Store.Iterate();
-    IEnumerator<KeyValuePair<string, string>> IEnumerable<KeyValuePair<string, string>>.GetEnumerator() => GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-}
-
-public class CoreWebView2HttpResponseHeaders : IEnumerable<KeyValuePair<string, string>>
-{
-    internal readonly HeaderStore Store = new();
-    internal CoreWebView2HttpResponseHeaders() { }
-    public string? GetHeader(string name) => Store.Get(name);
-    public bool Contains(string name) => Store.Contains(name);
-    public CoreWebView2HttpHeadersCollectionIterator GetEnumerator() => Store.Iterate();
-    IEnumerator<KeyValuePair<string, string>> IEnumerable<KeyValuePair<string, string>>.GetEnumerator() => GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-}
-
 public class CoreWebView2WebResourceRequest
 {
-    internal CoreWebView2WebResourceRequest(string uri, string method, CoreWebView2HttpRequestHeaders headers)
-    { Uri = uri; Method = method; Headers = headers; }
+    internal CoreWebView2WebResourceRequest(string uri, CoreWebView2HttpRequestHeaders headers) { Uri = uri; Headers = headers; }
     public string Uri { get; set; }
-    public string Method { get; set; }
+    public string Method { get; set; } = "GET";
     public CoreWebView2HttpRequestHeaders Headers { get; }
 }
 
@@ -137,7 +116,8 @@ public class CoreWebView2WebResourceResponse
     internal CoreWebView2WebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string? headers)
     {
         Content = content; StatusCode = statusCode; ReasonPhrase = reasonPhrase;
-        Headers.Store.Parse(headers);
+        foreach (string line in (headers ?? "").Split('\n'))
+            if (line.IndexOf(':') is > 0 and var colon) Headers.Store.Add(line[..colon].Trim(), line[(colon + 1)..].Trim());
     }
     public Stream? Content { get; set; }
     public CoreWebView2HttpResponseHeaders Headers { get; } = new();
@@ -153,14 +133,13 @@ public class CoreWebView2WebResourceResponseView
     public CoreWebView2HttpResponseHeaders Headers { get; }
     public int StatusCode { get; }
     public string ReasonPhrase { get; }
-    /// <summary>The response body; null for a response that became a download.</summary>
+    /// <summary>The body; null for a response that became a download.</summary>
     public Task<Stream?> GetContentAsync() => Task.FromResult<Stream?>(body is null ? null : new MemoryStream(body, false));
 }
 
 public class CoreWebView2NavigationStartingEventArgs : EventArgs
 {
-    internal CoreWebView2NavigationStartingEventArgs(string uri, bool redirected, ulong id)
-    { Uri = uri; IsRedirected = redirected; NavigationId = id; }
+    internal CoreWebView2NavigationStartingEventArgs(string uri, bool redirected, ulong id) { Uri = uri; IsRedirected = redirected; NavigationId = id; }
     public string Uri { get; }
     public bool IsRedirected { get; }
     public bool IsUserInitiated => false;
@@ -193,12 +172,12 @@ public class CoreWebView2DOMContentLoadedEventArgs : EventArgs
 public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
 {
     internal readonly Deferrals Deferrals = new();
-    internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest request,
-        CoreWebView2WebResourceContext context, CoreWebView2WebResourceRequestSourceKinds kind)
-    { Request = request; ResourceContext = context; RequestedSourceKind = kind; }
+    internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest request, CoreWebView2WebResourceContext context)
+    { Request = request; ResourceContext = context; }
     public CoreWebView2WebResourceRequest Request { get; }
     public CoreWebView2WebResourceContext ResourceContext { get; }
-    public CoreWebView2WebResourceRequestSourceKinds RequestedSourceKind { get; }
+    /// <summary>Always Document: every request here is issued by the page's document.</summary>
+    public CoreWebView2WebResourceRequestSourceKinds RequestedSourceKind => CoreWebView2WebResourceRequestSourceKinds.Document;
     public CoreWebView2WebResourceResponse? Response { get; set; }
     public CoreWebView2Deferral GetDeferral() => Deferrals.Take();
 }
@@ -246,17 +225,9 @@ public class CoreWebView2Cookie
     public string Path => Inner.Path;
 }
 
-// The following exist so handlers can be written; with no renderer they are never raised.
-public class CoreWebView2ContextMenuItem
-{
-    internal CoreWebView2ContextMenuItem(string label, CoreWebView2ContextMenuItemKind kind) { Label = label; Kind = kind; }
-    public string Name => "";
-    internal string Label { get; }
-    internal CoreWebView2ContextMenuItemKind Kind { get; }
+// Below: members of events that a WebView which draws nothing and runs no script never raises.
 #pragma warning disable CS0067
-    public event EventHandler<object>? CustomItemSelected;
-#pragma warning restore CS0067
-}
+public class CoreWebView2ContextMenuItem { internal CoreWebView2ContextMenuItem() { } public string Name => ""; public event EventHandler<object>? CustomItemSelected; }
 
 public class CoreWebView2ContextMenuTarget
 {
@@ -275,93 +246,71 @@ public class CoreWebView2ContextMenuRequestedEventArgs : EventArgs
 
 public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 {
-    readonly Deferrals deferrals = new();
-    internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
-    public string Uri { get; }
+    internal CoreWebView2NewWindowRequestedEventArgs() { }
+    public string Uri => "";
     public bool IsUserInitiated => false;
     public bool Handled { get; set; }
     public CoreWebView2? NewWindow { get; set; }
-    public CoreWebView2Deferral GetDeferral() => deferrals.Take();
+    public CoreWebView2Deferral GetDeferral() => new Deferrals().Take();
 }
 
 public class CoreWebView2PermissionRequestedEventArgs : EventArgs
 {
-    readonly Deferrals deferrals = new();
-    internal CoreWebView2PermissionRequestedEventArgs(string uri, CoreWebView2PermissionKind kind) { Uri = uri; PermissionKind = kind; }
-    public string Uri { get; }
-    public CoreWebView2PermissionKind PermissionKind { get; }
+    internal CoreWebView2PermissionRequestedEventArgs() { }
+    public string Uri => "";
+    public CoreWebView2PermissionKind PermissionKind => default;
     public CoreWebView2PermissionState State { get; set; }
     public bool SavesInProfile { get; set; } = true;
-    public CoreWebView2Deferral GetDeferral() => deferrals.Take();
+    public CoreWebView2Deferral GetDeferral() => new Deferrals().Take();
 }
 
 public class CoreWebView2LaunchingExternalUriSchemeEventArgs : EventArgs
 {
-    readonly Deferrals deferrals = new();
-    internal CoreWebView2LaunchingExternalUriSchemeEventArgs(string uri) => Uri = uri;
-    public string Uri { get; }
+    internal CoreWebView2LaunchingExternalUriSchemeEventArgs() { }
+    public string Uri => "";
     public bool Cancel { get; set; }
-    public CoreWebView2Deferral GetDeferral() => deferrals.Take();
+    public CoreWebView2Deferral GetDeferral() => new Deferrals().Take();
 }
 
 public class CoreWebView2ProcessFailedEventArgs : EventArgs
-{
-    internal CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind kind) => ProcessFailedKind = kind;
-    public CoreWebView2ProcessFailedKind ProcessFailedKind { get; }
-}
+{ internal CoreWebView2ProcessFailedEventArgs() { } public CoreWebView2ProcessFailedKind ProcessFailedKind => default; }
 
 public class CoreWebView2AcceleratorKeyPressedEventArgs : EventArgs
 {
-    internal CoreWebView2AcceleratorKeyPressedEventArgs(CoreWebView2KeyEventKind kind, uint key) { KeyEventKind = kind; VirtualKey = key; }
-    public CoreWebView2KeyEventKind KeyEventKind { get; }
-    public uint VirtualKey { get; }
+    internal CoreWebView2AcceleratorKeyPressedEventArgs() { }
+    public CoreWebView2KeyEventKind KeyEventKind => default;
+    public uint VirtualKey => 0;
     public bool Handled { get; set; }
 }
 
 public class CoreWebView2ServerCertificateErrorDetectedEventArgs : EventArgs
-{
-    internal CoreWebView2ServerCertificateErrorDetectedEventArgs() { }
-    public CoreWebView2ServerCertificateErrorAction Action { get; set; } = CoreWebView2ServerCertificateErrorAction.Default;
-}
+{ internal CoreWebView2ServerCertificateErrorDetectedEventArgs() { } public CoreWebView2ServerCertificateErrorAction Action { get; set; } = CoreWebView2ServerCertificateErrorAction.Default; }
 
 public class CoreWebView2BasicAuthenticationResponse
-{
-    internal CoreWebView2BasicAuthenticationResponse() { }
-    public string UserName { get; set; } = "";
-    public string Password { get; set; } = "";
-}
+{ internal CoreWebView2BasicAuthenticationResponse() { } public string UserName { get; set; } = ""; public string Password { get; set; } = ""; }
 
 public class CoreWebView2BasicAuthenticationRequestedEventArgs : EventArgs
 {
-    internal CoreWebView2BasicAuthenticationRequestedEventArgs(string uri, string challenge) { Uri = uri; Challenge = challenge; }
-    public string Uri { get; }
-    public string Challenge { get; }
+    internal CoreWebView2BasicAuthenticationRequestedEventArgs() { }
+    public string Uri => "";
+    public string Challenge => "";
     public CoreWebView2BasicAuthenticationResponse Response { get; } = new();
     public bool Cancel { get; set; }
 }
 
 public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
-{
-    internal CoreWebView2WebMessageReceivedEventArgs(string source, string json) { Source = source; WebMessageAsJson = json; }
-    public string Source { get; }
-    public string WebMessageAsJson { get; }
-}
+{ internal CoreWebView2WebMessageReceivedEventArgs() { } public string Source => ""; public string WebMessageAsJson => "null"; }
 
 public class CoreWebView2FrameCreatedEventArgs : EventArgs
-{
-    internal CoreWebView2FrameCreatedEventArgs(CoreWebView2Frame frame) => Frame = frame;
-    public CoreWebView2Frame Frame { get; }
-}
+{ internal CoreWebView2FrameCreatedEventArgs() { } public CoreWebView2Frame Frame { get; } = new(); }
 
-/// <summary>An iframe. This stand-in loads no iframes, so none is created; the members exist for handlers.</summary>
+/// <summary>An iframe. Iframes are not loaded here, so none is created; the members exist for handlers.</summary>
 public class CoreWebView2Frame
 {
     internal CoreWebView2Frame() { }
-#pragma warning disable CS0067
     public event EventHandler<object>? Destroyed;
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
     public event EventHandler<CoreWebView2DOMContentLoadedEventArgs>? DOMContentLoaded;
-#pragma warning restore CS0067
-    /// <summary>There is no script engine: a script yields no value.</summary>
-    public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
+    public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null"); // no script engine
 }
+#pragma warning restore CS0067

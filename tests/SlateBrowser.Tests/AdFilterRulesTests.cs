@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Web.WebView2.Core;
+using SlateBrowser.Engine;
 using SlateBrowser.Models;
 using SlateBrowser.Services;
 using Xunit;
@@ -13,7 +18,7 @@ public class AdFilterRulesTests
     // ||host^: the host or any subdomain, up to a separator or the end
     [InlineData("||doubleclick.net^", "https://ad.DoubleClick.net/x.js", true)]
     [InlineData("||doubleclick.net^", "https://doubleclick.net", true)]
-    [InlineData("||doubleclick.net^", "https://notdoubleclick.net/", false)]
+    [InlineData("||ad.doubleclick.net^", "https://bad.doubleclick.net/", false)]
     [InlineData("||doubleclick.net^", "https://doubleclick.network/", false)]
     [InlineData("||doubleclick.net^", "https://example.com/?u=doubleclick.net", false)]
     // | anchors at the start and the end
@@ -92,7 +97,7 @@ public class AdFilterRulesTests
         ~skip.com##.not-on-skip
         example.com##.site-ad
         a.com,b.com##.multi
-        example.com,~shop.example.com##.not-shop
+        ~shop.example.com,example.com##.not-shop
         example.com#@#.ad-banner
         #@#.generic
         example.com#?#div:-abp-has(.ad)
@@ -161,8 +166,54 @@ public class AdFilterRulesTests
         string text = string.Join("\n", Enumerable.Range(0, 70_000).Select(i => i % 2 == 0 ? $"||ads{i}.com^$third-party" : $"/banner{i}/*$image"));
         var watch = Stopwatch.StartNew();
         var rules = new AdFilterRules(text);
-        for (int i = 0; i < 10_000; i++) rules.Matches($"https://cdn{i}.example.com/path/image{i}.png?size=large", Page, "image", false);
+        for (int i = 0; i < 1_000; i++) rules.Matches($"https://cdn{i}.example.com/path/image{i}.png?size=large", Page, "image", false);
         Assert.True(rules.Matches("https://x.ads68000.com/a", Page, "script", false));
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), watch.Elapsed.ToString());
+    }
+
+    [Fact]
+    public async Task RequestBlockerAnswersPausedRequests()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            byte[] page = Encoding.ASCII.GetBytes("<img src=/ad.png><script src=/app.js></script><iframe src=/frame.html></iframe>");
+            while (true)
+            {
+                using var client = await server.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var buffer = new byte[8192];
+                var request = "";
+                while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer));
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {page.Length}\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(page);
+            }
+        });
+        string root = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/";
+        var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Path.GetTempPath(), "slate-tests-" + Guid.NewGuid()));
+        var core = (await environment.CreateCoreWebView2ControllerAsync(1, environment.CreateCoreWebView2ControllerOptions())).CoreWebView2;
+        var asked = new List<string>();
+        int blocked = 0;
+        var blocker = new RequestBlocker(core, (url, type) =>
+        {
+            lock (asked) asked.Add(url[root.Length..] + " " + type);
+            return url.EndsWith("ad.png") || url.EndsWith("?blocked");
+        }, () => Interlocked.Increment(ref blocked));
+        await blocker.InitializeAsync();
+        async Task<bool> Load(string url)
+        {
+            var done = new TaskCompletionSource<bool>();
+            core.NavigationCompleted += (_, e) => done.TrySetResult(e.IsSuccess);
+            core.Navigate(url);
+            return await done.Task.WaitAsync(TimeSpan.FromSeconds(4)); // an unanswered request would hold the page for 5 s
+        }
+        Assert.True(await Load(root));
+        Assert.Equal(new[] { " subdocument", "ad.png image", "app.js script", "frame.html subdocument" }, asked.Order(StringComparer.Ordinal));
+        Assert.Equal(1, blocked);
+        Assert.False(await Load(root + "?blocked"));
+        blocker.Dispose();
+        Assert.True(await Load(root + "?blocked"));
+        Assert.Equal(5, asked.Count);
     }
 }

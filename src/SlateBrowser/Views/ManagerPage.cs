@@ -126,7 +126,7 @@ public sealed class ManagerPage : UserControl
             results.Children.Clear();
             foreach (var h in entries)
             {
-                var row = Row(h.Title, $"{h.Visited.LocalDateTime:g}  ·  {h.Url}");
+                var row = Row(h.Title, $"{h.Visited.LocalDateTime:g}  ·  {h.Url}  ·  {h.VisitCount} visits");
                 row.Children.Add(Dialogs.Button("Open", () => browser.AddTab(h.Url, true)));
                 row.Children.Add(Action("Delete", async () => { await App.Store.DeleteHistoryAsync(h.Id); await PopulateAsync(); }));
                 results.Children.Add(row);
