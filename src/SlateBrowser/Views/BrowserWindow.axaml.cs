@@ -106,6 +106,7 @@ public partial class BrowserWindow : Window
         // Typing in the address bar changes Vm too: keep what is typed until the page's address changes.
         var address = tab?.Url == "slate:newtab" ? "" : tab?.Url ?? "";
         if (address != shownAddress || !AddressBox.IsFocused) Vm.Address = shownAddress = address;
+        if (tab is not null) tab.CachedFavicon = BrowserApp.Store.Favicons.Get(tab.Url);
         Vm.IsLoading = tab?.Lifecycle == TabLifecycle.Loading;
         Vm.NewTabVisible = tab?.Url == "slate:newtab";
         Vm.ManagerVisible = tab is not null && InternalPages.Name(tab.Url) is not null;
@@ -194,7 +195,7 @@ public partial class BrowserWindow : Window
         int offset = (int)Math.Round((e.GetPosition(this).X - dragStart.X) / (tab.DisplayWidth + 18));
         int from = Vm.Tabs.IndexOf(tab);
         int to = Math.Clamp(from + offset, 0, Vm.Tabs.Count - 1);
-        if (from >= 0) { Vm.Tabs.Move(from, to); BrowserApp.SessionChanged(); }
+        if (from >= 0) { Vm.Tabs.Move(from, to); Vm.SelectedTab = tab; BrowserApp.SessionChanged(); }
     }
 
     private MenuItem Item(string name, Action action)
@@ -328,7 +329,7 @@ public partial class BrowserWindow : Window
             e.Container.AddHandler(PointerReleasedEvent, TabPointerReleased, RoutingStrategies.Tunnel, true);
             if (e.Container.DataContext is TabModel tab) e.Container.Width = tab.DisplayWidth + 16;
         };
-        TabsList.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => UpdateTabScroll());
+        TabsList.AddHandler(ScrollViewer.ScrollChangedEvent, (_, _) => UpdateTabScroll(), RoutingStrategies.Bubble, true);
         Vm.Tabs.CollectionChanged += (_, _) => QueueTabLayout();
         Vm.PropertyChanged += (_, e) =>
         {
@@ -361,8 +362,8 @@ public partial class BrowserWindow : Window
     private void UpdateTabScroll()
     {
         var scroller = TabScroller;
-        Vm.CanScrollTabsLeft = scroller?.Offset.X > 0.5;
-        Vm.CanScrollTabsRight = scroller is not null && scroller.Offset.X + scroller.Viewport.Width < scroller.Extent.Width - 0.5;
+        Vm.CanScrollTabsLeft = scroller?.Offset.X > 1;
+        Vm.CanScrollTabsRight = scroller is not null && scroller.Offset.X + scroller.Viewport.Width < scroller.Extent.Width - 1;
     }
     private void ScrollTabs(double direction)
     {
