@@ -185,7 +185,8 @@ public class CoreWebView2
             await On(ct, () => DOMContentLoaded?.Invoke(this, new(id)));
             ct.ThrowIfCancellationRequested();
             await CompletedAsync(true, id, S.Unknown, loaded.Status);
-            if (response is not null) await On(ct, () => FaviconChanged?.Invoke(this, null!));
+            // Completed: a newer navigation no longer cancels this one, it only skips the icon.
+            if (response is not null && !ct.IsCancellationRequested) await Ui.Run(() => FaviconChanged?.Invoke(this, null!));
         }
         catch (Exception) when (life.IsCancellationRequested) { } // closed: nothing more is raised
         catch (LoadFailure failure)

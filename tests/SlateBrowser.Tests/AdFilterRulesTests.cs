@@ -172,25 +172,11 @@ public class AdFilterRulesTests
     }
 
     [Fact]
-    public async Task RequestBlockerAnswersPausedRequests()
+    public Task RequestBlockerAnswersPausedRequests() => Headless.Run(async () =>
     {
-        using var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            byte[] page = Encoding.ASCII.GetBytes("<img src=/ad.png><script src=/app.js></script><iframe src=/frame.html></iframe>");
-            while (true)
-            {
-                using var client = await server.AcceptTcpClientAsync();
-                var stream = client.GetStream();
-                var buffer = new byte[8192];
-                var request = "";
-                while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer));
-                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {page.Length}\r\nConnection: close\r\n\r\n"));
-                await stream.WriteAsync(page);
-            }
-        });
-        string root = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/";
+        using var server = new TestSite().Page("/", "<img src=/ad.png><script src=/app.js></script><iframe src=/frame.html></iframe>")
+            .Page("/?blocked", "blocked");
+        string root = server.Url("/");
         var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Path.GetTempPath(), "slate-tests-" + Guid.NewGuid()));
         var core = (await environment.CreateCoreWebView2ControllerAsync(1, environment.CreateCoreWebView2ControllerOptions())).CoreWebView2;
         var asked = new List<string>();
@@ -215,5 +201,5 @@ public class AdFilterRulesTests
         blocker.Dispose();
         Assert.True(await Load(root + "?blocked"));
         Assert.Equal(5, asked.Count);
-    }
+    });
 }
