@@ -3,7 +3,7 @@ namespace SlateBrowser.Services;
 /// <summary>Slate's own slate: pages. slate:newtab is the new-tab panel; the others are manager pages.</summary>
 public static class InternalPages
 {
-    public static readonly string[] Names = ["Settings", "Site settings", "Bookmarks", "History", "Downloads", "Performance", "About"];
+    static readonly string[] Names = ["Settings", "Site settings", "Bookmarks", "History", "Downloads", "Performance", "About"];
     public static string Url(string name) => "slate:" + name.ToLowerInvariant().Replace(' ', '-');
     public static string? Name(string? url)
     {

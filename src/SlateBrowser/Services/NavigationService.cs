@@ -10,7 +10,7 @@ public static partial class NavigationService
     [GeneratedRegex(@"^[^\s/:?#]+:\d{1,5}([/?#]|$)")]
     private static partial Regex HostWithPort();
 
-    public static string SearchUrl(string query, SearchEngine engine) => (engine switch
+    static string SearchUrl(string query, SearchEngine engine) => (engine switch
     {
         SearchEngine.DuckDuckGo => "https://duckduckgo.com/?q=",
         _ => "https://search.example/search?q="
