@@ -88,6 +88,8 @@ public class BrowsingTests
         };
         Directory.CreateDirectory(settings.DownloadDirectory);
         File.WriteAllText(Path.Combine(settings.DownloadDirectory, "report.bin"), "earlier");
+        tab.Navigate(site.Url("/"));
+        await Headless.Until(() => model.Lifecycle == TabLifecycle.Visible);
         tab.Navigate(site.Url("/report.bin"));
         await Headless.Until(() => downloads.Items.Count == 1 && downloads.Items[0].State == "Completed");
         var item = downloads.Items[0];
@@ -95,6 +97,7 @@ public class BrowsingTests
         Assert.Equal(body.Length, new FileInfo(item.FilePath).Length);
         Assert.Equal(100, item.Progress);
         Assert.False(model.Downloading);
+        Assert.Equal(site.Url("/"), model.Url);
         await store.SaveDownloadAsync(new DownloadItem { FilePath = item.FilePath + ".2", State = "In progress", Total = 10 });
         var restarted = new DownloadService(store);
         await restarted.LoadAsync();

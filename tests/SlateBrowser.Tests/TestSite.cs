@@ -2,8 +2,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using SlateBrowser.Engine;
 using SlateBrowser.Services;
+using SlateBrowser.Views;
 
 namespace SlateBrowser.Tests;
 
@@ -53,6 +56,14 @@ public static class Headless
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Headless));
     public static Task Run(Func<Task> test) => Session.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+
+    /// <summary>Headless windows make no native child window: gives the browser host the handle a platform would.</summary>
+    public static void Attach(BrowserWindow window)
+    {
+        var host = window.FindControl<NativeBrowserHost>("BrowserHost")!;
+        typeof(NativeBrowserHost).GetProperty(nameof(NativeBrowserHost.Handle))!.SetValue(host, new IntPtr(1));
+        window.Coordinator.Start();
+    }
 
     public static AppPaths Paths() => new(Path.Combine(Path.GetTempPath(), "slate-tests", Guid.NewGuid().ToString("N")));
 

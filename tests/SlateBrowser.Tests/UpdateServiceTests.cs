@@ -40,6 +40,17 @@ public class UpdateServiceTests
     }
 
     [Fact]
+    public Task EnsureAsync_with_no_release_known_checks_first_and_shows_the_checks_status() => Headless.Run(async () =>
+    {
+        var paths = Headless.Paths();
+        var store = new BrowserStore(paths);
+        var updates = new UpdateService(new BrowserApplication(store, new(paths), new(store), new(), paths));
+        await updates.EnsureAsync();
+        Assert.Equal("Could not check for updates. Try again later.", updates.Status);
+        Assert.False(updates.Ready);
+    });
+
+    [Fact]
     public void BuildInstallerScript_fills_every_placeholder_and_embeds_the_worker()
     {
         var installer = Path.Combine(Path.GetTempPath(), "Up'dates", "SlateBrowser-Setup-1.4.2-x64.exe");

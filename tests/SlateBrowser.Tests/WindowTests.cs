@@ -41,18 +41,45 @@ public class WindowTests
     });
 
     [Fact]
-    public Task Moving_a_tab_takes_it_to_a_new_window() => Headless.Run(async () =>
+    public Task Moving_a_tab_takes_it_to_a_new_window_and_loads_it_once() => Headless.Run(async () =>
     {
+        using var site = new TestSite().Page("/", "<title>A</title>");
         var browser = Browser(Headless.Paths());
         await browser.StartAsync([]);
         var window = browser.Windows[0];
-        var tab = window.AddTab("https://a.example/");
+        var tab = window.AddTab(site.Url("/"));
         browser.MoveTabToNewWindow(window, tab);
         Assert.DoesNotContain(tab, window.Vm.Tabs);
         Assert.NotNull(window.Vm.SelectedTab);
         var moved = browser.Windows[1];
+        Headless.Attach(moved);
         Assert.Same(tab, Assert.Single(moved.Vm.Tabs));
         Assert.Same(tab, moved.Vm.SelectedTab);
+        await Headless.Until(() => tab.Lifecycle == TabLifecycle.Visible);
+        await Task.Delay(300);
+        Assert.False(moved.Coordinator.Current!.Core!.CanGoBack);
+        foreach (var open in browser.Windows.ToArray()) await browser.CloseWindowAsync(open);
+    });
+
+    [Fact]
+    public Task Waking_brings_a_slept_background_tab_back_and_it_counts_as_active() => Headless.Run(async () =>
+    {
+        using var site = new TestSite().Page("/", "<title>A</title>");
+        var browser = Browser(Headless.Paths());
+        await browser.StartAsync([]);
+        var window = browser.Windows[0];
+        Headless.Attach(window);
+        var tab = window.AddTab(site.Url("/"));
+        await Headless.Until(() => tab.Lifecycle == TabLifecycle.Visible);
+        window.AddTab(site.Url("/"));
+        await window.Coordinator.SleepAsync(tab);
+        Assert.Equal(TabLifecycle.Sleeping, tab.Lifecycle);
+        browser.Settings.SleepMinutes = 5;
+        await window.Coordinator.WakeAsync();
+        var live = window.Coordinator.Live.Single(t => t.Model == tab);
+        Assert.Equal(TabLifecycle.Ready, tab.Lifecycle);
+        Assert.False(live.Core!.IsSuspended);
+        Assert.False(await live.SleepAsync(browser.Settings));
         foreach (var open in browser.Windows.ToArray()) await browser.CloseWindowAsync(open);
     });
 

@@ -510,6 +510,8 @@ public sealed class BrowserTab : IDisposable
     async void DownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs e)
     {
         using CoreWebView2Deferral? deferral = e.GetDeferral();
+        // A navigation that turns into a download never commits: the tab still shows its page.
+        if (Core is not null) { Model.Url = Core.Source; Changed?.Invoke(); }
         if (Download is not null)
         {
             try

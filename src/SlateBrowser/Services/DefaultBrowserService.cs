@@ -23,6 +23,7 @@ public static class DefaultBrowserService
     }
     public static void Register()
     {
+        if (!OperatingSystem.IsWindows()) throw new InvalidOperationException("Registering the default browser needs Windows.");
         var exe = Environment.ProcessPath ?? throw new InvalidOperationException("Executable path unavailable");
         using var app = Registry.CurrentUser.CreateSubKey(@"Software\Clients\StartMenuInternet\SlateBrowser");
         app.SetValue("", "Slate Browser");

@@ -141,6 +141,13 @@ public sealed partial class UpdateService(BrowserApplication app) : ObservableOb
         if (release != null && app.Settings.AutomaticUpdates) await DownloadAsync();
     }
 
+    /// <summary>Checks first when no release is known, then downloads it.</summary>
+    public async Task EnsureAsync()
+    {
+        if (release is null) await CheckAsync();
+        await DownloadAsync();
+    }
+
     public async Task DownloadAsync()
     {
         if (Ready || release is null || !await gate.WaitAsync(0)) return;

@@ -42,7 +42,7 @@ public partial class BrowserWindow : Window
         ProgressBar bar = new() { Height = 5, Minimum = 0, Maximum = 100 }; bar.Bind(RangeBase.ValueProperty, new Binding("Progress") { Source = updater });
         panel.Children.Add(bar);
         panel.Children.Add(new TextBlock { Text = "Normal tabs, window layout and page positions will be saved. Finish any unsaved forms before restarting.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.7 });
-        Button action = Dialogs.Button(updater.Ready ? "Restart and finish update" : "Download update", () => _ = updater.Ready ? BrowserApp.RestartForUpdateAsync() : updater.DownloadAsync());
+        Button action = Dialogs.Button(updater.Ready ? "Restart and finish update" : "Download update", () => _ = updater.Ready ? BrowserApp.RestartForUpdateAsync() : updater.EnsureAsync());
         void Updated(object? _, System.ComponentModel.PropertyChangedEventArgs __) => DispatcherDouble(() => action.Content = updater.Ready ? "Restart and finish update" : "Download update");
         updater.PropertyChanged += Updated; Updated(null, new System.ComponentModel.PropertyChangedEventArgs(""));
         Flyout flyout = new() { Content = panel };

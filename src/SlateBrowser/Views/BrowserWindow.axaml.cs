@@ -212,7 +212,7 @@ public partial class BrowserWindow : Window
             Item(tab.Pinned ? "Unpin tab" : "Pin tab", () => { tab.Pinned = !tab.Pinned; if (tab.Pinned) tab.Muted = false; QueueTabLayout(); }),
             Item(tab.Muted ? "Unmute tab" : "Mute tab", () => TabAudioClick(target, new RoutedEventArgs { Source = target })),
             new Separator(),
-            Item("Sleep tab", () => Dialogs.Run(this, async () => { await Coordinator.SleepAsync(Coordinator.Live.First(t => t.Model == tab)); QueueTabLayout(); })),
+            Item("Sleep tab", () => Dialogs.Run(this, async () => { await Coordinator.SleepAsync(tab); QueueTabLayout(); })),
             Item("Wake tab", () => Dialogs.Run(this, Coordinator.WakeAsync)),
             Item(tab.ProtectedFromSleep ? "Allow sleeping" : "Never sleep this tab", () => { tab.ProtectedFromSleep = !tab.ProtectedFromSleep; BrowserApp.SessionChanged(); }),
             Item("Sleep other tabs", () => Dialogs.Run(this, async () => { foreach (var other in Coordinator.Live.Where(t => t.Model != tab).ToArray()) await Coordinator.SleepAsync(other); })),
@@ -333,7 +333,7 @@ public partial class BrowserWindow : Window
         Vm.Tabs.CollectionChanged += (_, _) => QueueTabLayout();
         Vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Vm.SelectedTab)) Dialogs.Run(this, () => Coordinator.SelectAsync(Vm.SelectedTab));
+            if (e.PropertyName == nameof(Vm.SelectedTab) && IsVisible) Dialogs.Run(this, () => Coordinator.SelectAsync(Vm.SelectedTab));
         };
         QueueTabLayout();
     }

@@ -202,9 +202,9 @@ public sealed class ManagerPage : UserControl
         foreach (var t in browser.Vm.Tabs)
             results.Children.Add(new TextBlock { Text = $"{t.Badge}  {t.Title}  ·  {t.Lifecycle}{(t.ProtectedFromSleep ? " · Protected" : "")}", TextTrimming = TextTrimming.CharacterEllipsis });
     }
-    private void SettingText(string label, string value, Action<string> save)
+    private void SettingText(string label, string value, Action<string> save, bool acceptsReturn = false)
     {
-        Text(label); var box = new TextBox { Text = value };
+        Text(label); var box = new TextBox { Text = value, AcceptsReturn = acceptsReturn };
         box.LostFocus += (_, _) => { save(box.Text ?? ""); Dialogs.Run(browser, App.SaveSettingsAsync); };
         body.Children.Add(box);
     }
@@ -227,7 +227,7 @@ public sealed class ManagerPage : UserControl
     {
         var s = App.Settings; Text("Changes are saved automatically.");
         Heading("General"); Choice("On startup", s.Startup, Enum.GetValues<StartupMode>(), v => s.Startup = v);
-        SettingText("Specific startup pages (one address per line)", s.StartupPages, v => s.StartupPages = v); SettingText("Home page", s.HomePage, v => s.HomePage = v);
+        SettingText("Specific startup pages (one address per line)", s.StartupPages, v => s.StartupPages = v, acceptsReturn: true); SettingText("Home page", s.HomePage, v => s.HomePage = v);
         Heading("Appearance"); Choice("Theme", s.Theme, new[] { "System", "Light", "Dark" }, v => s.Theme = v); Toggle("Show bookmarks bar", s.ShowBookmarksBar, v => s.ShowBookmarksBar = v);
         Heading("Search"); Choice("Default search engine", s.SearchEngine, Enum.GetValues<SearchEngine>(), v => s.SearchEngine = v);
         Heading("Tabs & performance"); Choice("Performance mode", s.PerformanceMode, Enum.GetValues<PerformanceMode>(), v => s.PerformanceMode = v);

@@ -250,7 +250,11 @@ public sealed class TabCoordinator : IDisposable
     public Task WakeAsync()
     {
         foreach (BrowserTab tab in live.Values.Where(t => t.Model.Lifecycle == TabLifecycle.Sleeping))
-            tab.Show(tab.Model.Selected, host.ClientBounds);
+        {
+            tab.Core?.Resume();
+            tab.Model.LastActive = DateTimeOffset.UtcNow;
+            tab.Model.Lifecycle = TabLifecycle.Ready;
+        }
         return Task.CompletedTask;
     }
 
