@@ -74,7 +74,7 @@ public class WindowTests
         window.AddTab(site.Url("/"));
         await window.Coordinator.SleepAsync(tab);
         Assert.Equal(TabLifecycle.Sleeping, tab.Lifecycle);
-        browser.Settings.SleepMinutes = 5;
+        tab.LastActive = DateTimeOffset.UtcNow.AddHours(-1);
         await window.Coordinator.WakeAsync();
         var live = window.Coordinator.Live.Single(t => t.Model == tab);
         Assert.Equal(TabLifecycle.Ready, tab.Lifecycle);
