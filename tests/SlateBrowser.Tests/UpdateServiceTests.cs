@@ -61,6 +61,7 @@ public class UpdateServiceTests
         Assert.Contains("'" + ready.Replace("'", "''") + ".progress'", script);
         Assert.Contains("'/opt/slate/SlateBrowser.exe'", script);
         Assert.Contains("Get-Process -Id 4321", script);
+        Assert.Contains("-ne [version]'1.4.2.0'", script);
         Assert.Contains("'--restore-update'", script);
         Assert.Contains("$state.Done = $true", script);
         Assert.Contains("[hashtable]::Synchronized", script);

@@ -22,6 +22,7 @@ public class WindowTests
         first.Settings.Theme = "Dark";
         await first.SaveSettingsAsync();
         var window = first.Windows[0];
+        Assert.True(window.Vm.NewTabVisible);
         window.AddTab("https://a.example/");
         var selected = window.AddTab("https://b.example/");
         window.AddTab("https://c.example/");
@@ -34,7 +35,7 @@ public class WindowTests
         await second.StartAsync([]);
         var restored = Assert.Single(second.Windows);
         Assert.Equal("Dark", second.Settings.Theme);
-        Assert.Equal(["https://search.example/search", "https://a.example/", "https://b.example/", "https://c.example/"], restored.Vm.Tabs.Select(t => t.Url));
+        Assert.Equal(["slate:newtab", "https://a.example/", "https://b.example/", "https://c.example/"], restored.Vm.Tabs.Select(t => t.Url));
         Assert.Equal("https://b.example/", restored.Vm.SelectedTab?.Url);
         Assert.Equal((900d, 640d, new PixelPoint(40, 30)), (restored.Width, restored.Height, restored.Position));
         await second.CloseWindowAsync(restored);

@@ -306,7 +306,8 @@ try {
     $slateSetup = Start-Process -FilePath {{Q(installerPath)}} -ArgumentList {{Q($"/SLATEPROGRESS=\"{progress}\" /SP- /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /NORESTARTAPPLICATIONS /NOCLOSEAPPLICATIONS /DIR=\"{Path.GetDirectoryName(executable)}\" /LOG=\"{Path.Combine(directory, "install.log")}\"")}} -WindowStyle Hidden -Wait -PassThru
     $state.Installing = $false
     if ($slateSetup.ExitCode -ne 0) { throw ('Installer failed with code ' + $slateSetup.ExitCode) }
-    if ([version][System.Diagnostics.FileVersionInfo]::GetVersionInfo({{Q(executable)}}).ProductVersion -ne [version]{{Q(version)}}) { throw 'Installed version did not match the update. Try the installer manually.' }
+    $slateInstalled = [version][System.Diagnostics.FileVersionInfo]::GetVersionInfo({{Q(executable)}}).ProductVersion
+    if ([version]::new($slateInstalled.Major, $slateInstalled.Minor, [Math]::Max(0, $slateInstalled.Build), [Math]::Max(0, $slateInstalled.Revision)) -ne [version]{{Q(NormalizeVersion(version).ToString())}}) { throw 'Installed version did not match the update. Try the installer manually.' }
     'Update installed successfully.' | Set-Content -LiteralPath $slateResult
 } catch { $state.Installing = $false; $state.Failed = $true; $state.Stage = 'The update needs attention'; $state.Detail = $_.Exception.Message; $_.Exception.Message | Set-Content -LiteralPath $slateResult }
 if (-not $state.Failed) {

@@ -80,7 +80,6 @@ public partial class BrowserWindow : Window
 
     public TabModel AddTab(string url = "slate:newtab", bool select = true)
     {
-        if (url == "slate:newtab") url = "https://search.example/search";
         var tab = new TabModel { Url = url, IsPrivate = Vm.IsPrivate };
         Vm.Tabs.Add(tab); if (select) Vm.SelectedTab = tab; BrowserApp.SessionChanged(); return tab;
     }

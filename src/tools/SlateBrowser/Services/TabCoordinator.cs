@@ -169,7 +169,6 @@ public sealed class TabCoordinator : IDisposable
                 controller.Show(selected && model is not null && !InternalPages.IsInternal(model.Url), host.ClientBounds);
         }
         if (model is null) { window.UpdateState(); return; }
-        if (model.Url == "slate:newtab") model.Url = "https://search.example/search";
         model.LastActive = DateTimeOffset.UtcNow;
         window.UpdateState();
         if (InternalPages.IsInternal(model.Url))
