@@ -1,8 +1,0 @@
-using Avalonia;
-using Avalonia.Controls;
-
-namespace SlateBrowser.Views;
-
-public partial class BrowserWindow : Window
-{
-}
