@@ -35,9 +35,8 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
     public string Status { get; private set; } = "Preparing Tor protections";
     public string Circuits { get; private set; } = "No circuit established";
 
-    internal static string ati(string p) => "\"" + p.Replace('\\', '/') + "\"";
+    internal static string QuotePath(string path) => "\"" + path.Replace('\\', '/') + "\"";
 
-    #region Start Async
     public async Task StartAsync()
     {
         await CleanupProfilesAsync();
@@ -53,12 +52,12 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
         var config = Path.Combine(Root, "torrc");
         await File.WriteAllTextAsync(config,
             $"""
-            DataDirectory {ati(guard)}
+            DataDirectory {QuotePath(guard)}
             SocksPort auto IsolateSOCKSAuth
             ControlPort auto
-            ControlPortWriteToFile {ati(ports)}
+            ControlPortWriteToFile {QuotePath(ports)}
             CookieAuthentication 1
-            CookieAuthFile {ati(cookiePath)}
+            CookieAuthFile {QuotePath(cookiePath)}
             ClientOnly 1
             ClientRejectInternalAddresses 1
             SafeSocks 1
@@ -66,8 +65,8 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
             SafeLogging 1
             AvoidDiskWrites 1
             Log notice stdout
-            GeoIPFile {ati(Path.Combine(AppContext.BaseDirectory, "Tor", "data", "geoip"))}
-            GeoIPv6File {ati(Path.Combine(AppContext.BaseDirectory, "Tor", "data", "geoip6"))}
+            GeoIPFile {QuotePath(Path.Combine(AppContext.BaseDirectory, "Tor", "data", "geoip"))}
+            GeoIPv6File {QuotePath(Path.Combine(AppContext.BaseDirectory, "Tor", "data", "geoip6"))}
 
             """);
         var executable = Path.Combine(AppContext.BaseDirectory, "Tor", "tor", "tor.exe");
@@ -116,8 +115,6 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
             throw new IOException("The Tor browser runtime or profile did not match the verified configuration.");
         return environment;
     }
-    #endregion
-    #region Identity Actions
     public async Task NewCircuitAsync()
     {
         await identityChanges.WaitAsync(lifetime.Token);
@@ -192,8 +189,6 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
             throw;
         }
     }
-    #endregion
-    #region Monitor Async
     async Task MonitorAsync()
     {
         while (!lifetime.IsCancellationRequested)
@@ -223,8 +218,6 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
             catch (OperationCanceledException) { break; }
         }
     }
-    #endregion
-    #region Commands Async
     public async Task<string> CommandAsync(string command)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
@@ -262,8 +255,6 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
         }
         finally { commands.Release(); }
     }
-    #endregion
-    #region Bundle And Cleanup
     static async Task VerifyBundleAsync()
     {
         using var stream = typeof(TorSession).Assembly.GetManifestResourceStream("SlateBrowser.Tor.bundle-manifest.json")
@@ -325,5 +316,4 @@ public sealed class TorSession : IAsyncDisposable, ITorContext
         Gateway.Ready = false;
         lifetime.Cancel();
     }
-    #endregion
 }
