@@ -191,8 +191,8 @@ public sealed partial class UpdateService(BrowserApplication app) : ObservableOb
             output.Close();
             ButtonText = "Verifying update";
             Status = "Download complete. Verifying the installer...";
-            var version = FileVersionInfo.GetVersionInfo(partial);
-            if (!MatchesInstallerMetadata(version.ProductName, version.ProductVersion, r.Version))
+            var info = FileVersionInfo.GetVersionInfo(partial);
+            if (!MatchesInstallerMetadata(info.ProductName, info.ProductVersion, r.Version))
                 throw new InvalidDataException("Installer branding or version does not match the release.");
             File.Move(partial, destination, true);
             partial = null;

@@ -52,8 +52,8 @@ public partial class BrowserWindow : Window
                 case 0x44: Dialogs.Run(this, BookmarkAsync); break;
                 case 0x48: OpenManager("History"); break;
                 case 0x4A: OpenManager("Downloads"); break;
-                case 0x50: var c = Coordinator.Current?.Core; if (c is not null) c.ShowPrintUI(); break;
-                case 0x57: var closing = Vm.SelectedTab; if (closing is not null) Dialogs.Run(this, () => CloseTabAsync(closing)); break;
+                case 0x50: Coordinator.Current?.Core?.ShowPrintUI(); break;
+                case 0x57: var selected = Vm.SelectedTab; if (selected is not null) Dialogs.Run(this, () => CloseTabAsync(selected)); break;
                 case 0xBB: case 0x6B: Zoom(.1); break;
                 case 0xBD: case 0x6D: Zoom(-.1); break;
                 case 0x30: Zoom(0); break;
@@ -74,10 +74,10 @@ public partial class BrowserWindow : Window
     {
         var core = Coordinator.Current?.Core;
         if (core is null) return;
-        var o = core.Environment.CreateFindOptions();
-        o.FindTerm = this.FindControl<TextBox>("FindBox")!.Text ?? "";
-        o.SuppressDefaultFindDialog = true;
-        await core.Find.StartAsync(o);
+        var options = core.Environment.CreateFindOptions();
+        options.FindTerm = this.FindControl<TextBox>("FindBox")!.Text ?? "";
+        options.SuppressDefaultFindDialog = true;
+        await core.Find.StartAsync(options);
         this.FindControl<TextBlock>("FindCount")!.Text = $"{Math.Max(0, core.Find.ActiveMatchIndex + 1)} / {core.Find.MatchCount}";
     }
     private void FindKeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter) { e.Handled = true; Dialogs.Run(this, FindAsync); } }
@@ -165,7 +165,7 @@ public partial class BrowserWindow : Window
         Vm.DownloadProgress = active.Sum(d => (double)d.TotalBytes) is var total && total > 0 ? Math.Clamp(active.Sum(d => (double)d.ReceivedBytes) / total * 100, 0, 100) : 0;
         if (active.Count > 0) { completionNotice.Stop(); Vm.DownloadShelfVisible = true; Vm.DownloadStatus = active.Count == 1 ? $"{active[0].FileName} · {active[0].Details}" : $"{active.Count} downloads · {(!Vm.DownloadsIndeterminate ? $"{Vm.DownloadProgress:N0}%" : "In progress")}"; }
         else if (all.FirstOrDefault() is { } latest) { Vm.DownloadStatus = $"{latest.FileName} · {latest.Details}"; if (wasActive) { Vm.DownloadProgress = latest.Progress; completionNotice.Start(); } }
-        if (!ReferenceEquals(recentDownloads, null))
+        if (recentDownloads is not null)
         {
             var ids = string.Join(",", all.Take(5).Select(d => d.Id));
             if (ids != recentDownloadIds) { recentDownloadIds = ids; PopulateRecentDownloads(); }
@@ -179,7 +179,7 @@ public partial class BrowserWindow : Window
         root.Children.Add(new ScrollViewer { Content = recentDownloads, MaxHeight = 400, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled });
         root.Children.Add(Dialogs.Button("Open all downloads", () => { downloadFlyout?.Hide(); OpenManager("Downloads"); }));
         downloadFlyout?.Hide();
-        downloadFlyout = new Flyout { Content = root, Placement = Avalonia.Controls.PlacementMode.BottomEdgeAlignedRight };
+        downloadFlyout = new Flyout { Content = root, Placement = PlacementMode.BottomEdgeAlignedRight };
         downloadFlyout.ShowAt(this.FindControl<Button>("DownloadsButton")!);
     }
     private void PopulateRecentDownloads()
@@ -246,7 +246,7 @@ public partial class BrowserWindow : Window
             open.IsVisible = folder.IsVisible = item.State == "Completed";
             remove.IsVisible = !item.IsActive;
         }
-        void Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => DispatcherDouble(Update);
+        void Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => OnUiThread(Update);
         var card = new StackPanel { Spacing = 6, Children = { name, details, progress, new WrapPanel { Children = { pause, resume, cancel, open, folder, remove } } } };
         card.AttachedToVisualTree += (_, _) => { item.PropertyChanged -= Changed; item.PropertyChanged += Changed; Update(); };
         card.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= Changed;

@@ -43,7 +43,7 @@ public partial class BrowserWindow : Window
         panel.Children.Add(bar);
         panel.Children.Add(new TextBlock { Text = "Normal tabs, window layout and page positions will be saved. Finish any unsaved forms before restarting.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.7 });
         Button action = Dialogs.Button(updater.Ready ? "Restart and finish update" : "Download update", () => _ = updater.Ready ? BrowserApp.RestartForUpdateAsync() : updater.EnsureAsync());
-        void Updated(object? _, System.ComponentModel.PropertyChangedEventArgs __) => DispatcherDouble(() => action.Content = updater.Ready ? "Restart and finish update" : "Download update");
+        void Updated(object? _, System.ComponentModel.PropertyChangedEventArgs __) => OnUiThread(() => action.Content = updater.Ready ? "Restart and finish update" : "Download update");
         updater.PropertyChanged += Updated; Updated(null, new System.ComponentModel.PropertyChangedEventArgs(""));
         Flyout flyout = new() { Content = panel };
         flyout.Closed += (_, __) => updater.PropertyChanged -= Updated;
@@ -100,7 +100,7 @@ public partial class BrowserWindow : Window
         flyout.ShowAt(this.FindControl<Button>("ShieldButton")!);
     }
     /// <summary>Runs an update on the UI thread, now when already there.</summary>
-    private static void DispatcherDouble(Action action)
+    private static void OnUiThread(Action action)
     {
         if (Dispatcher.UIThread.CheckAccess()) action(); else Dispatcher.UIThread.Post(action);
     }

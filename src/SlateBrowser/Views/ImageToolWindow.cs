@@ -98,15 +98,13 @@ public sealed class ImageToolWindow : Window
         controller.CoreWebView2.Navigate(provider.SelectedIndex == 0 ? $"https://www.google.com/search?udm=2&q={q}&start={(page-1)*20}" : $"https://imagefinder.example/search?type=images&q={q}&page={page}");
         status.Text = "Click an image to preview. Alt + Left / Right changes pages.";
     }
-    private static bool SearchOrigin(string? url)
-    {
-        bool valid = Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == "https"; if (valid) valid = uri!.Host is "www.google.com" or "google.com" or "imagefinder.example"; return valid;
-    }
+    private static bool IsSearchOrigin(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host is "www.google.com" or "google.com" or "imagefinder.example";
     private async Task InitializeAsync()
     {
-        var engine = await owner.BrowserApp.Environment.GetAsync();
-        var options = engine.CreateCoreWebView2ControllerOptions(); options.IsInPrivateModeEnabled = owner.Vm.IsPrivate; options.ProfileName = owner.Vm.IsPrivate ? "SlatePrivate" : "Default";
-        var created = await engine.CreateCoreWebView2ControllerAsync(host.Handle, options); if (closed) { created.Close(); return; } controller = created; controller.Bounds = host.ClientBounds; var core = controller.CoreWebView2;
+        var environment = await owner.BrowserApp.Environment.GetAsync();
+        var options = environment.CreateCoreWebView2ControllerOptions(); options.IsInPrivateModeEnabled = owner.Vm.IsPrivate; options.ProfileName = owner.Vm.IsPrivate ? "SlatePrivate" : "Default";
+        var created = await environment.CreateCoreWebView2ControllerAsync(host.Handle, options); if (closed) { created.Close(); return; } controller = created; controller.Bounds = host.ClientBounds; var core = controller.CoreWebView2;
         await BrowserIdentity.ApplyAsync(core);
         core.Settings.AreHostObjectsAllowed = false;
         core.PermissionRequested += (_, e) => { e.State = CoreWebView2PermissionState.Deny; e.SavesInProfile = false; };
@@ -117,7 +115,7 @@ public sealed class ImageToolWindow : Window
         blocker = new RequestBlocker(core, (u,t) => owner.BrowserApp.Store.Blocker.ShouldBlock(u, core.Source, owner.BrowserApp.Settings, false, t), static () => { }); await blocker.InitializeAsync();
         core.WebMessageReceived += (_, e) =>
         {
-            if (!SearchOrigin(e.Source) || !SearchOrigin(core.Source)) return;
+            if (!IsSearchOrigin(e.Source) || !IsSearchOrigin(core.Source)) return;
             try
             {
                 if (e.WebMessageAsJson.Length > 8_388_608) return;

@@ -35,7 +35,7 @@ public sealed class ManagerPage : UserControl
         nav.Children.Add(new TextBlock { Text = "Slate", FontSize = 25, FontWeight = FontWeight.SemiBold, Margin = new(12, 0, 0, 22) });
         foreach (var name in new[] { "Settings", "Site settings", "Bookmarks", "History", "Downloads", "Performance", "About" })
         { var item = Dialogs.Button(name, () => browser.OpenManager(name)); item.HorizontalAlignment = HorizontalAlignment.Stretch; item.HorizontalContentAlignment = HorizontalAlignment.Left; item.Background = Brushes.Transparent; item.Padding = new(14, 10); item.CornerRadius = new(8); if (name == initialPage) item.Background = new SolidColorBrush(Color.FromArgb(35, 60, 131, 235)); nav.Children.Add(item); }
-        layout.Children.Add(nav); var scroll = new ScrollViewer { Content = body, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled }; Grid.SetColumn(scroll, 1); layout.Children.Add(scroll); Content = layout;
+        layout.Children.Add(nav); var scroll = new ScrollViewer { Content = body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }; Grid.SetColumn(scroll, 1); layout.Children.Add(scroll); Content = layout;
         search.TextChanged += (_, _) => { if (page is "Bookmarks" or "History") Dialogs.Run(browser, PopulateAsync); };
         DetachedFromVisualTree += (_, _) => refresh.Stop();
         ShowPage(initialPage);
@@ -146,13 +146,13 @@ public sealed class ManagerPage : UserControl
     }
     private async Task AddBookmarkAsync()
     {
-        var v = await Dialogs.EditAsync(browser, "Add bookmark", ("Name", ""), ("Address", "https://"), ("Folder", ""));
-        if (v != null) { await App.Store.AddBookmarkAsync(v[0], v[1], v[2]); await ChangedBookmarksAsync(); }
+        var values = await Dialogs.EditAsync(browser, "Add bookmark", ("Name", ""), ("Address", "https://"), ("Folder", ""));
+        if (values != null) { await App.Store.AddBookmarkAsync(values[0], values[1], values[2]); await ChangedBookmarksAsync(); }
     }
     private async Task AddFolderAsync()
     {
-        var v = await Dialogs.EditAsync(browser, "New bookmark folder", ("Folder name", ""));
-        if (v != null && v[0].Length > 0) { await App.Store.AddBookmarkAsync(v[0], "", v[0]); await ChangedBookmarksAsync(); }
+        var values = await Dialogs.EditAsync(browser, "New bookmark folder", ("Folder name", ""));
+        if (values != null && values[0].Length > 0) { await App.Store.AddBookmarkAsync(values[0], "", values[0]); await ChangedBookmarksAsync(); }
     }
     private async Task ImportAsync()
     {
@@ -214,7 +214,7 @@ public sealed class ManagerPage : UserControl
         box.IsCheckedChanged += (_, _) => { save(box.IsChecked == true); Dialogs.Run(browser, App.SaveSettingsAsync); };
         body.Children.Add(box);
     }
-    private void Choice<T>(string label, T value, System.Collections.Generic.IEnumerable<T> values, Action<T> save)
+    private void Choice<T>(string label, T value, IEnumerable<T> values, Action<T> save)
     {
         Text(label);
         var combo = new ComboBox { ItemsSource = values.ToArray(), SelectedItem = value, MinWidth = 260 };
@@ -239,7 +239,7 @@ public sealed class ManagerPage : UserControl
         body.Children.Add(Action("Update block lists", async () => { filterStatus.Text = "Updating…"; try { await App.Store.Blocker.UpdateAsync(); filterStatus.Text = $"Updated · {App.Store.Blocker.Count:N0} domains"; } catch { filterStatus.Text = "Could not update. Your existing list is still active."; } }));
         body.Children.Add(Dialogs.Button("View list on GitHub", () => browser.AddTab("https://github.com/StevenBlack/hosts", true)));Text("Filters ad requests and hides ad elements with EasyList, EasyPrivacy, StevenBlack and HaGeZi Pro Mini. Some ads, including ads mixed into video streams, may still appear. Use the shield to allow ads on a page or site.");
         foreach (var site in s.AllowedAdSites.ToArray())
-        { var itemSite = site; body.Children.Add(Action("Remove exception: " + itemSite, async () => { s.AllowedAdSites.Remove(itemSite); await App.SaveSettingsAsync(); ShowPage("Settings"); })); }
+        { body.Children.Add(Action("Remove exception: " + site, async () => { s.AllowedAdSites.Remove(site); await App.SaveSettingsAsync(); ShowPage("Settings"); })); }
         Heading("Privacy"); Toggle("Offer to save passwords", s.SavePasswords, v => s.SavePasswords = v); Toggle("Enable address and form autofill", s.Autofill, v => s.Autofill = v);
         Text("Password storage and autofill are managed by WebView2. Slate does not read or store your passwords.");
         body.Children.Add(Action("Clear browsing data…", ClearDataAsync));
@@ -323,7 +323,7 @@ public sealed class ManagerPage : UserControl
         body.Children.Clear();
         Heading("Site settings");
         var tabs = App.Windows.SelectMany(w => w.Vm.Tabs).ToArray();
-        if (site is null) { Text("Manage remembered permissions and Shield exceptions. Cookies, history and bookmarks are not removed when you reset settings."); ShowSitesAsync(tabs, permissions); return; }
+        if (site is null) { Text("Manage remembered permissions and Shield exceptions. Cookies, history and bookmarks are not removed when you reset settings."); ShowSites(tabs, permissions); return; }
         Heading(site);
         Text("Changes are saved automatically. Reload the website to apply permission changes. Shield exceptions apply to this hostname; permissions remain specific to the address shown.");
         var recorded = permissions.Where(p => string.Equals(AdBlockService.Site(p.Origin), site, StringComparison.OrdinalIgnoreCase)).ToArray();
@@ -366,7 +366,7 @@ public sealed class ManagerPage : UserControl
         }));
         body.Children.Add(Action("All websites", () => SiteSettingsAsync()));
     }
-    private void ShowSitesAsync(TabModel[] tabs, System.Collections.Generic.List<PermissionRecord> permissions)
+    private void ShowSites(TabModel[] tabs, List<PermissionRecord> permissions)
     {
         var filter = new TextBox { PlaceholderText = "Find a website" };
         var list = new StackPanel { Spacing = 8 };
