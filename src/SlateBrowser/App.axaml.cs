@@ -41,14 +41,14 @@ public class App : Application
                     fileSizeLimitBytes: 1_073_741_824, rollingInterval: RollingInterval.Day,
                     retainedFileCountLimit: 7)
                 .CreateLogger();
-            var providerServices = new ServiceCollection()
+            var provider = new ServiceCollection()
                 .AddSingleton(paths)
                 .AddSingleton<BrowserStore>()
                 .AddSingleton<BrowserEnvironment>()
                 .AddSingleton<DownloadService>()
                 .AddSingleton<RecentlyClosedService>()
-                .AddSingleton<BrowserApplication>();
-            var provider = providerServices.BuildServiceProvider();
+                .AddSingleton<BrowserApplication>()
+                .BuildServiceProvider();
             Browser = provider.GetRequiredService<BrowserApplication>();
             Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) =>
             {
@@ -79,9 +79,9 @@ public class App : Application
                 {
                     Log.Fatal("Startup failed: {ErrorType} {Code}", ex.GetType().Name, ex.HResult);
                     var window = new Window { Title = "Slate Browser", Width = 540, Height = 220 };
-                    window.Content = new Avalonia.Controls.TextBlock
+                    window.Content = new TextBlock
                     {
-                        Margin = new Avalonia.Thickness(24),
+                        Margin = new Thickness(24),
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                         Text = "Slate could not open its local data. Check available disk space and access to " +
                             paths.Root + ". Your existing data has been preserved."

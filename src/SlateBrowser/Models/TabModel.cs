@@ -27,7 +27,7 @@ public partial class TabModel : ObservableObject
     public bool AllowAdsOnce { get; set; }
     public string AdsAllowedPage { get; set; }
     [ObservableProperty] private Bitmap favicon;
-    [ObservableProperty] private SlateBrowser.Services.FaviconEntry cachedFavicon;
+    [ObservableProperty] private FaviconEntry cachedFavicon;
     [ObservableProperty] private string connection = "Site information";
     public string ConnectionDetails { get; set; } = "Connection details are unavailable.";
     [ObservableProperty] private int blockedRequests;

@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -79,12 +80,12 @@ public sealed class TorApplication : Application
         {
             try
             {
-                await using var server = new System.IO.Pipes.NamedPipeServerStream(TorLauncher.PipeName, System.IO.Pipes.PipeDirection.In, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.CurrentUserOnly | System.IO.Pipes.PipeOptions.Asynchronous);
+                await using var server = new NamedPipeServerStream(TorLauncher.PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync();
                 var buffer = new byte[1]; using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 if (await server.ReadAsync(buffer, cts.Token) == 1 && buffer[0] == 1) Dispatcher.UIThread.Post(() => NewWindow());
             }
-            catch (Exception ex) when (ex is System.IO.IOException or OperationCanceledException) { }
+            catch (Exception ex) when (ex is IOException or OperationCanceledException) { }
         }
     }
 }

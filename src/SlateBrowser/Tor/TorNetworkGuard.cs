@@ -12,18 +12,18 @@ public static class TorNetworkGuard
     public const string RemoteRanges =
         "0.0.0.0-126.255.255.255,128.0.0.0-255.255.255.255,::/128,::2-ffff:ffff:ffff:ffff:ffff:ffff:ffff:ffff";
 
-    public static string RuntimePath => System.IO.Path.Combine(AppContext.BaseDirectory,
+    public static string RuntimePath => Path.Combine(AppContext.BaseDirectory,
         "TorRuntime", "Microsoft.WebView2.FixedVersionRuntime.153.0.4234.32.x64");
 
-    public static string HostPath => System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "SlateTorHost.exe"))
-        ? System.IO.Path.Combine(AppContext.BaseDirectory, "SlateTorHost.exe")
+    public static string HostPath => File.Exists(Path.Combine(AppContext.BaseDirectory, "SlateTorHost.exe"))
+        ? Path.Combine(AppContext.BaseDirectory, "SlateTorHost.exe")
         : Environment.ProcessPath ?? throw new InvalidOperationException("The Slate executable path is unavailable.");
 
     private static string RuleName(string path, bool udp) =>
-        "Slate Tor isolation " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(System.IO.Path
+        "Slate Tor isolation " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path
         .GetFullPath(path).ToUpperInvariant()))).Substring(0, 24) + (udp ? " UDP" : " Internet");
 
-    private static IEnumerable<string> Programs() => System.IO.Directory.GetFiles(RuntimePath, "*.exe", System.IO.SearchOption.AllDirectories).Append(HostPath);
+    private static IEnumerable<string> Programs() => Directory.GetFiles(RuntimePath, "*.exe", SearchOption.AllDirectories).Append(HostPath);
 
     public static void CheckOverrides()
     {
