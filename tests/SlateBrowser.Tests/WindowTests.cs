@@ -85,6 +85,21 @@ public class WindowTests
     });
 
     [Fact]
+    public Task A_tab_that_cannot_open_shows_why() => Headless.Run(async () =>
+    {
+        var browser = Browser(Headless.Paths());
+        await browser.StartAsync([]);
+        var window = browser.Windows[0];
+        Headless.Attach(window);
+        var tab = window.AddTab("not a web address");
+        await Headless.Until(() => tab.Lifecycle == TabLifecycle.Crashed);
+        Assert.True(window.Vm.ErrorVisible);
+        Assert.Equal(tab.Error, window.Vm.Error);
+        Assert.NotEmpty(tab.Error);
+        foreach (var open in browser.Windows.ToArray()) await browser.CloseWindowAsync(open);
+    });
+
+    [Fact]
     public void A_second_start_hands_its_addresses_to_the_first()
     {
         // Synchronous: the first instance's mutex belongs to the thread that took it, as in Program.Main.

@@ -186,7 +186,12 @@ public sealed class TabCoordinator : IDisposable
             if (window.Vm.SelectedTab == model)
                 tab.Controller?.MoveFocus(CoreWebView2MoveFocusReason.Programmatic);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A controller that could not start has already said why.
+            if (model.Lifecycle != TabLifecycle.Crashed) model.Error = ex.Message;
+            model.Lifecycle = TabLifecycle.Crashed;
+        }
         window.UpdateState();
         app.SessionChanged();
     }

@@ -32,14 +32,14 @@ public sealed class TorApplication : Application
         Dispatcher.UIThread.Post(async () =>
         {
             var window = NewWindow();
+            // Later starts ask this one for a window while Tor starts and even when it failed closed.
+            if (!shuttingDown) _ = ListenAsync();
             try
             {
                 starting = Session.StartAsync();
                 await starting;
             }
             catch (Exception ex) { Session.FailClosed("Tor unavailable - browsing blocked"); window.ShowMessage("Tor could not start safely. No pages have been opened.\n\n" + ex.Message); }
-            // Later starts ask this one for a window even when Tor failed closed.
-            if (!shuttingDown) _ = ListenAsync();
         });
         base.OnFrameworkInitializationCompleted();
     }

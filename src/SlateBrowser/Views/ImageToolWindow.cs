@@ -35,7 +35,7 @@ public sealed class ImageToolWindow : Window
     private RequestBlocker? blocker;
     private Bitmap? bitmap;
     private byte[]? original, edited;
-    private string? source; private int page = 1, generation; private bool closed, processing;
+    private string? source; private int page = 1, generation; private bool closed, processing, loading;
     private readonly List<Button> imageActions = [];
 
     public ImageToolWindow(BrowserWindow owner)
@@ -136,9 +136,10 @@ public sealed class ImageToolWindow : Window
     }
     private async Task SelectAsync(string url, string title)
     {
-        selection?.Cancel(); selection?.Dispose(); selection = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token); int id = ++generation; var token = selection.Token; foreach (var a in imageActions) a.IsEnabled = false; status.Text = "Opening image..."; byte[] data;
+        selection?.Cancel(); selection?.Dispose(); selection = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token); int id = ++generation; var token = selection.Token; loading = true; foreach (var a in imageActions) a.IsEnabled = false; status.Text = "Opening image..."; byte[] data;
         try { data = await ImageToolService.LoadAsync(url, token); }
         catch { if (!closed && id == generation && edited != null) foreach (var a in imageActions) a.IsEnabled = !processing; throw; }
+        finally { if (id == generation) loading = false; }
         if (closed || id != generation) return; original = data; source = url; caption.Text = title.Length > 100 ? title[..100] + "..." : title; Display(data); status.Text = $"{bitmap!.PixelSize.Width} x {bitmap.PixelSize.Height} pixels. Ready to copy, edit or save.";
     }
     private void Display(byte[] bytes)
@@ -152,7 +153,7 @@ public sealed class ImageToolWindow : Window
         foreach (var a in imageActions) a.IsEnabled = false;
         status.Text = "Removing the background locally...";
         try { var r = await Task.Run(() => ImageToolService.RemoveBackground(data, amount, lifetime.Token), lifetime.Token); if (!closed && generation == id) { Display(r); status.Text = "Background removed. Adjust tolerance or restore the original anytime."; } }
-        finally { processing = false; if (!closed && edited != null) foreach (var a in imageActions) a.IsEnabled = true; }
+        finally { processing = false; if (!closed && edited != null && !loading) foreach (var a in imageActions) a.IsEnabled = true; }
     }
     private async Task SaveAsync()
     {

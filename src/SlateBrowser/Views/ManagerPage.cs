@@ -27,6 +27,7 @@ public sealed class ManagerPage : UserControl
     private int searchVersion;
     private string downloadIds = "";
     private int siteLoad;
+    private EventHandler? defaultStatusUpdate;
     private BrowserApplication App => browser.BrowserApp;
     public ManagerPage(BrowserWindow owner, string initialPage, string? site = null)
     {
@@ -37,7 +38,7 @@ public sealed class ManagerPage : UserControl
         { var item = Dialogs.Button(name, () => browser.OpenManager(name)); item.HorizontalAlignment = HorizontalAlignment.Stretch; item.HorizontalContentAlignment = HorizontalAlignment.Left; item.Background = Brushes.Transparent; item.Padding = new(14, 10); item.CornerRadius = new(8); if (name == initialPage) item.Background = new SolidColorBrush(Color.FromArgb(35, 60, 131, 235)); nav.Children.Add(item); }
         layout.Children.Add(nav); var scroll = new ScrollViewer { Content = body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }; Grid.SetColumn(scroll, 1); layout.Children.Add(scroll); Content = layout;
         search.TextChanged += (_, _) => { if (page is "Bookmarks" or "History") Dialogs.Run(browser, PopulateAsync); };
-        DetachedFromVisualTree += (_, _) => refresh.Stop();
+        DetachedFromVisualTree += (_, _) => { refresh.Stop(); browser.Activated -= defaultStatusUpdate; };
         ShowPage(initialPage);
         if (site != null) Dialogs.Run(browser, () => SiteSettingsAsync(site));
     }
@@ -272,8 +273,8 @@ public sealed class ManagerPage : UserControl
             makeDefault.IsEnabled = !isDefault;
         }
         UpdateDefaultStatus(null, EventArgs.Empty);
-        browser.Activated += UpdateDefaultStatus;
-        DetachedFromVisualTree += (_, _) => browser.Activated -= UpdateDefaultStatus;
+        browser.Activated -= defaultStatusUpdate;
+        browser.Activated += defaultStatusUpdate = UpdateDefaultStatus;
         body.Children.Add(defaultStatus);
         body.Children.Add(makeDefault);
         body.Children.Add(Dialogs.Button("Open application data folder", () => Process.Start(new ProcessStartInfo(App.Paths.Root) { UseShellExecute = true })));
